@@ -205,7 +205,7 @@ public class AlvoLorRagSystem : ModSystem
             a.Cut = true;
             LHCore.Ui.LHNotice.SendText(p, "alvolor", L(p, "coat-cut"));
             // Порез: яд действует на самого игрока, как от смазанного оружия.
-            VervaEffects.Apply(sapi, p.Entity, p.Entity, a.Verva, "weapon");
+            VervaEffects.Apply(sapi, p.Entity, p.Entity, a.Verva, "weapon", 1f);
         }
         else LHCore.Ui.LHNotice.SendText(p, "alvolor", L(p, "coat-miss", MaxMistakes - a.Mistakes));
         // Example: the third mistake gives Mistakes = 3 >= 3, so the attempt fails right after a
