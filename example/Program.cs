@@ -232,7 +232,8 @@ public class Session : IDisposable
 
     static void Indent(StringBuilder sb, string text)
     {
-        foreach (var l in (text ?? "").Split('\n').Select(l => l.TrimEnd()).Where(l => l.Length > 0)) sb.AppendLine("  " + l);
+        text = System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "");
+        foreach (var l in text.Split('\n').Select(l => l.TrimEnd()).Where(l => l.Length > 0)) sb.AppendLine("  " + l);
     }
 
     public void Dispose() => Game.Dispose();
