@@ -188,7 +188,7 @@ public class Session : IDisposable
         foreach (var d in Client.OpenedGuis.OfType<LhDialog>())
         {
             sb.AppendLine("dialog:");
-            foreach (var t in d.Texts()) sb.AppendLine("  " + t);
+            foreach (var t in d.Texts()) sb.AppendLine("  " + t.Replace("\n", "\n  "));
         }
         var fx = Enumerable.Range(0, ScreenFx.Target.Length).Where(i => ScreenFx.Target[i] > 0).Select(i => $"{i}={ScreenFx.Target[i]:0.##}");
         if (fx.Any()) sb.AppendLine("screen effects: " + string.Join(" ", fx));

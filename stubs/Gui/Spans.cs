@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Gui.Rendering.Text;
+using OpenTK.Mathematics;
 
 namespace Gui.Widgets.Spans;
 
@@ -12,6 +13,8 @@ public abstract class InlineSpan
     internal abstract IEnumerable<string> Texts();
     /// (text, recognizer) of every span that has a recognizer.
     internal abstract IEnumerable<(string, TapRecognizer)> Links();
+    /// The text as drawn over ink: a run in another colour is shown in [brackets].
+    internal abstract string Shown(Vector4? ink);
 }
 
 public sealed class TapRecognizer
@@ -42,5 +45,12 @@ public sealed class TextSpan : InlineSpan
     {
         var own = Recognizer == null ? [] : new[] { (string.Concat(Texts()), Recognizer) };
         return own.Concat(Kids.SelectMany(c => c.Links()));
+    }
+
+    internal override string Shown(Vector4? ink)
+    {
+        var own = Style?.Color ?? ink;
+        var s = (Text ?? "") + string.Concat(Kids.Select(c => c.Shown(own)));
+        return ink == null || Equals(own, ink) || s.Length == 0 ? s : "[" + s + "]";
     }
 }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Gui.Widgets.Animations;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Input;
 
@@ -33,19 +34,33 @@ public sealed class WidgetHost : IDisposable
         owner.Flush();
     }
 
+    /// The texts as drawn: a tap target's text on a fill (a highlighted row or tab) gets "» ".
     public List<string> Texts()
     {
         owner.Flush();
-        return TextsOf(root);
+        var list = new List<string>();
+        Draw(root, false, false, list);
+        return list;
+    }
+
+    static void Draw(Element e, bool tap, bool lit, List<string> into)
+    {
+        if (e == null) return;
+        tap |= e.Widget is GestureDetector;
+        var fill = e.Widget switch { Container c => c.Style?.Color, AnimatedContainer a => a.Style?.Color, _ => null };
+        lit |= tap && fill?.W > 0;
+        var t = e.Widget is RichText rt ? rt.Span?.Shown(rt.DefaultStyle?.Color) : e.Widget.OwnText;
+        if (!string.IsNullOrEmpty(t)) into.Add(lit ? "» " + t : t);
+        foreach (var c in e.Children) Draw(c, tap, lit, into);
     }
 
     static List<string> TextsOf(Element e) =>
         e == null ? [] : e.All().Select(x => x.Widget.OwnText).Where(t => !string.IsNullOrEmpty(t)).ToList();
 
-    /// Taps the first (innermost) tap target in tree order whose text contains text.
+    /// Taps the first (innermost) tap target in tree order whose text is text, else that contains it.
     public bool Click(string text)
     {
-        var tap = FindTap(root, text ?? "");
+        var tap = FindTap(root, text ?? "", true) ?? FindTap(root, text ?? "", false);
         if (tap == null) return false;
         foreach (var f in Fields()) if (f.FocusNode != null) f.FocusNode.HasFocus = false;
         tap();
@@ -53,12 +68,12 @@ public sealed class WidgetHost : IDisposable
         return true;
     }
 
-    static Action FindTap(Element e, string text)
+    static Action FindTap(Element e, string text, bool exact)
     {
         if (e == null || e.Widget is IgnorePointer { Ignoring: true }) return null;
         foreach (var c in e.Children)
-            if (FindTap(c, text) is { } found) return found;
-        bool Has(string s) => s != null && s.Contains(text, StringComparison.OrdinalIgnoreCase);
+            if (FindTap(c, text, exact) is { } found) return found;
+        bool Has(string s) => s != null && (exact ? s.Equals(text, StringComparison.OrdinalIgnoreCase) : s.Contains(text, StringComparison.OrdinalIgnoreCase));
         if (e.Widget is GestureDetector { OnTap: { } onTap } && Has(string.Join(" ", TextsOf(e))))
             return () => onTap(new PointerEvent());
         if (e.Widget is RichText rt)

@@ -115,7 +115,7 @@ public class Plate : StatelessWidget
     }
 }
 
-/// A bookmark tab; clickable by its label.
+/// A bookmark tab; clickable by its label; the active one is drawn on a fill.
 public class LeatherTab : StatelessWidget
 {
     readonly string label;
@@ -125,7 +125,8 @@ public class LeatherTab : StatelessWidget
     public LeatherTab(string label, bool active, Action onTap) { this.label = label; this.active = active; this.onTap = onTap; }
 
     public override Widget Build(BuildContext context)
-        => new GestureDetector(new Text(label, T.OneLine(T.Strong(15, active ? Pal.Brass : Pal.ParchmentDim))), onTap: _ => onTap?.Invoke());
+        => new GestureDetector(new Container(new BoxStyle { Color = active ? Pal.A(Pal.Brass, 0.2f) : null },
+            new Text(label, T.OneLine(T.Strong(15, active ? Pal.Brass : Pal.ParchmentDim)))), onTap: _ => onTap?.Invoke());
 }
 
 /// An entrance animation; nothing moves here, so it shows its child (a new key gives a new state).
