@@ -37,6 +37,7 @@ public class Session : IDisposable
     public readonly StandInGame Game;
     readonly Action<string> print;
     string lastCaption, lastZone;
+    long useStart;
 
     public Session(Action<string> print)
     {
@@ -68,7 +69,7 @@ public class Session : IDisposable
         string cap = LHOverlay.Hold > 0 ? LHOverlay.HoldCaption : null;
         if (zone != lastZone || cap != lastCaption)
         {
-            if (zone != null || cap != null) print($"[hold bar] {Game.ElapsedMilliseconds / 1000.0:0.00}s zone {zone ?? "-"} {cap}");
+            if (zone != null || cap != null) print($"[hold bar] {(Game.ElapsedMilliseconds - useStart) / 1000.0:0.00}s zone {zone ?? "-"} {cap}");
             lastZone = zone;
             lastCaption = cap;
         }
@@ -123,7 +124,7 @@ public class Session : IDisposable
                     else Game.Look(new BlockPos(I(a[1]), I(a[2]), I(a[3])), BlockFacing.FromCode(Arg(4) ?? "up"));
                     break;
                 case "sneak": Game.Sneak(a[1] == "on"); break;
-                case "use": Game.Use(D(a[1])); break;
+                case "use": useStart = Game.ElapsedMilliseconds; Game.Use(D(a[1])); break;
                 case "rclick": Game.RightClick(); break;
                 case "hit": print(Game.Hit() ? "hit landed" : "the hit did nothing"); break;
                 case "shoot": print(Game.Shoot() ? "arrow hit" : "nothing to shoot at or with"); break;
