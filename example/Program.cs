@@ -48,6 +48,7 @@ public class Session : IDisposable
         Game.Ticked += WatchHoldBar;
         Game.Start();
         Game.Join("Player", 0.5, 1, 0.5);
+        Game.Tick(); // the world runs a moment before the first command: its clock is not at zero while the player acts
     }
 
     /// <summary>Chat, notices, drops and deaths; of the log, the mod's lines and every warning or error.</summary>

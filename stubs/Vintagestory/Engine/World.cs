@@ -34,7 +34,7 @@ namespace Vintagestory.StandIn
     }
 
     /// <summary>Blocks by position (y &lt;= 0 is solid ground unless set), and their block entities.</summary>
-    public class BlockAccessor : IBlockAccessor
+    public partial class BlockAccessor : IBlockAccessor
     {
         readonly GameSide side;
         public readonly Dictionary<BlockPos, int> Ids = new();
