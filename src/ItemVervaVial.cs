@@ -173,9 +173,9 @@ public class ItemVervaVial : Item {
     public override bool OnHeldInteractCancel(float secondsUsed, ItemSlot slot, EntityAgent byEntity,
         BlockSelection blockSel, EntitySelection entitySel, EnumItemUseCancelReason cancelReason) {
         // Clears the hold bar and its zone and drops the mode, so nothing is applied after a
-        // cancel; a seal or open hold keeps it, since KeepStop judges the release.
+        // cancel.
         if (api.Side == EnumAppSide.Client) { LHOverlay.Hold = 0f; LHOverlay.HoldZone = null; }
-        if (KeepMode(byEntity) == null) byEntity.Attributes.RemoveAttribute(ModeAttr);
+        byEntity.Attributes.RemoveAttribute(ModeAttr);
         StopUseAnims(byEntity);
         return true;
     }

@@ -353,9 +353,7 @@ namespace Vintagestory.StandIn
                 if (u.Anim != null) u.Player.Entity?.AnimManager.StopAnimation(u.Anim);
                 if (!u.Holding) continue;
                 u.Holding = false;
-                var c = u.Slot.Itemstack?.Collectible;
-                if (c != null && c.OnHeldInteractCancel(hold.Seconds, u.Slot, u.Player.Entity, u.BlockSel, u.EntitySel, EnumItemUseCancelReason.ReleasedMouse))
-                    u.Slot.Itemstack?.Collectible.OnHeldInteractStop(hold.Seconds, u.Slot, u.Player.Entity, u.BlockSel, u.EntitySel);
+                u.Slot.Itemstack?.Collectible.OnHeldInteractStop(hold.Seconds, u.Slot, u.Player.Entity, u.BlockSel, u.EntitySel);
                 Flush();
             }
             hold = null;
