@@ -113,6 +113,16 @@ public class Session : IDisposable
                     be.Inventory[I(a[4])].MarkDirty();
                     be.MarkDirty(true);
                     break;
+                case "slot":
+                    var inv = (Client.Blocks.GetBlockEntity(new BlockPos(I(a[1]), I(a[2]), I(a[3]))) as BlockEntityContainer)?.Inventory;
+                    if (inv?[I(a[4])] == null) { print("no such slot"); break; }
+                    ClientSide.ClickSlot(Client, inv[I(a[4])]);
+                    break;
+                case "swap":
+                    var (r, l) = (Me.Inventory.ActiveHotbarSlot, Me.Inventory.LeftHandSlot);
+                    (r.Itemstack, l.Itemstack) = (l.Itemstack, r.Itemstack);
+                    Game.Sync();
+                    break;
                 case "spawn":
                     var e = Game.Spawn(Code(a[1].Contains(':') ? a[1] : "game:" + a[1]), D(a[2]), D(a[3]), D(a[4]));
                     print($"spawned {e.Code} id {e.EntityId}");
@@ -215,7 +225,7 @@ public class Session : IDisposable
             sb.Append($"\n  stat {cat} {e.Stats.GetBlended(cat):0.###}");
         foreach (var (key, title) in new[] { ("alvolorActive", "effect"), ("alvolorPending", "pending") })
             foreach (var kv in e.WatchedAttributes.GetTreeAttribute(key) ?? new TreeAttribute())
-                if (kv.Value is ITreeAttribute r) sb.Append($"\n  {title} {r.GetString("effect")} ({r.GetString("verva")}, {r.GetString("mode")}) {r.GetFloat("left"):0.#}s left");
+                if (kv.Value is ITreeAttribute r) sb.Append($"\n  {title} {r.GetString("effect")} ({r.GetString("verva")}, {r.GetString("mode")}) {r.GetFloat("left"):0.#}s left{(r.GetFloat("strength", 1) != 1 ? $", strength {r.GetFloat("strength"):0.##}" : "")}");
         var fxLevels = (e.WatchedAttributes.GetTreeAttribute("alvolorFx") ?? new TreeAttribute()).Where(kv => kv.Value.GetValue() is float f && f > 0);
         if (fxLevels.Any()) sb.Append("\n  fx " + string.Join(" ", fxLevels.Select(kv => $"{kv.Key}={(float)kv.Value.GetValue():0.#}")));
         return sb.ToString();

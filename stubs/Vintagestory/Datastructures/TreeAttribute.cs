@@ -52,7 +52,7 @@ namespace Vintagestory.API.Datastructures
         public ItemstackAttribute(ItemStack value) { this.value = value; }
         public object GetValue() => value;
         public IAttribute Clone() => new ItemstackAttribute(value?.Clone());
-        public override bool Equals(object obj) => obj is ItemstackAttribute o && (value == null ? o.value == null : value.Equals(null, o.value));
+        public override bool Equals(object obj) => obj is ItemstackAttribute o && (value == null ? o.value == null : value.StackSize == o.value?.StackSize && value.Equals(null, o.value));
         public override int GetHashCode() => 0;
     }
 

@@ -69,6 +69,7 @@ namespace Vintagestory.StandIn
             r.BlockClasses["BlockMeal"] = typeof(BlockMeal);
             r.BlockClasses["BlockCookedContainerBase"] = typeof(BlockCookedContainerBase);
             r.BlockClasses["BlockFire"] = typeof(BlockFire);
+            r.BlockClasses["BlockGroundStorage"] = typeof(BlockGroundStorage);
             r.BlockEntityClasses["Bucket"] = typeof(BlockEntityBucket);
             r.BlockEntityClasses["GroundStorage"] = typeof(BlockEntityGroundStorage);
             r.BlockEntityClasses["GenericTypedContainer"] = typeof(BlockEntityGenericTypedContainer);

@@ -183,7 +183,11 @@ namespace Vintagestory.GameContent
             byEntity.GetBehavior<EntityBehaviorHunger>()?.ConsumeSaturation(-sat);
             servings--;
             slot.Itemstack.Attributes.SetFloat("quantityServings", servings);
-            if (servings <= 0 && handleAllServingsConsumed) slot.Itemstack.Attributes.RemoveAttribute("contents");
+            if (servings <= 0 && handleAllServingsConsumed)
+            {
+                if (Attributes?["emptiedBlockCode"].AsString() is string empty) slot.Itemstack = new ItemStack(byEntity.World.GetBlock(new AssetLocation(empty)));
+                else slot.Itemstack.Attributes.RemoveAttribute("contents");
+            }
             slot.MarkDirty();
             return true;
         }
@@ -260,9 +264,34 @@ namespace Vintagestory.GameContent
     public class BlockEntityGenericTypedContainer : BlockEntityContainer
     {
         readonly InventoryGeneric inventory;
-        public BlockEntityGenericTypedContainer() { inventory = new InventoryGeneric(8, null, null); }
+        public BlockEntityGenericTypedContainer()
+        {
+            inventory = new InventoryGeneric(8, null, null);
+            inventory.SlotModified += _ => MarkDirty();
+        }
         public override InventoryBase Inventory => inventory;
         public override string InventoryClassName => "chest";
+        /// <summary>Clicks on the slots of its open window.</summary>
+        public override void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data)
+        {
+            if (packetid < 1000) inventory.InvNetworkUtil.HandleClientPacket(fromPlayer, packetid, data);
+        }
+    }
+
+    /// <summary>Items set on the ground: a right click with an empty hand takes the aimed stack.</summary>
+    public class BlockGroundStorage : Block
+    {
+        public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var hand = byPlayer.InventoryManager.ActiveHotbarSlot;
+            if (!hand.Empty || world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityGroundStorage be) return false;
+            var slot = be.GetSlotAt(blockSel);
+            if (slot.Empty) return false;
+            hand.Itemstack = slot.TakeOutWhole();
+            hand.MarkDirty();
+            be.MarkDirty(true);
+            return true;
+        }
     }
 
     /// <summary>Items set on the ground: four slots, one per quarter of the block.</summary>
