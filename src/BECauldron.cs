@@ -817,7 +817,7 @@ namespace AlvoLor
             // accepts it as the next step, a local "wrong" warning is shown for 7 s.
             if (Api == null || Api.Side != EnumAppSide.Client) return;
             AssetLocation code = CurCode;
-            if (code == null || code.Equals(lastCheckedCur)) return;
+            if (code == null || code.Equals(lastCheckedCur)) { lastCheckedCur = code; return; }
             lastCheckedCur = code;
             if (!VervaBrew.Candidates(Seq, Litres, code, LiquidCode).Any())
             {
