@@ -101,6 +101,7 @@ public class Session : IDisposable
             {
                 case "give": Give(Me.Inventory.ActiveHotbarSlot, Arg(1), Arg(2)); break;
                 case "left": Give(Me.Inventory.LeftHandSlot, Arg(1), Arg(2)); break;
+                case "swap": Swap(Me.Inventory.ActiveHotbarSlot, Me.Inventory.LeftHandSlot); break;
                 case "place":
                     var b = Server.World.GetBlock(Code(a[1]));
                     if (b == null) { print("unknown block " + a[1]); break; }
@@ -151,6 +152,14 @@ public class Session : IDisposable
         Game.Sync();
     }
 
+    void Swap(ItemSlot a, ItemSlot b)
+    {
+        (a.Itemstack, b.Itemstack) = (b.Itemstack, a.Itemstack);
+        a.MarkDirty();
+        b.MarkDirty();
+        Game.Sync();
+    }
+
     bool OnDialog(Func<LhDialog, bool> act)
     {
         var d = Client.OpenedGuis.OfType<LhDialog>().LastOrDefault();
@@ -183,6 +192,7 @@ public class Session : IDisposable
             sb.AppendLine(Vitals(se));
             foreach (var t in se.GetBehavior<EntityBehaviorTaskAI>()?.Tasks ?? new())
                 sb.AppendLine($"  task {t.GetType().Name}: {(t.Active ? "active, target " + (t as AiTaskBaseTargetable)?.targetEntity : "idle")}");
+            if (((AnimationManager)te.AnimManager).Active.Count > 0) sb.AppendLine("  seen playing: " + string.Join(", ", ((AnimationManager)te.AnimManager).Active.Order()));
         }
         foreach (var t in LhHud.Texts(Client)) sb.AppendLine("hud: " + t);
         foreach (var d in Client.OpenedGuis.OfType<LhDialog>())

@@ -170,6 +170,9 @@ namespace Vintagestory.API.Datastructures
         public bool Dirty;
         public void MarkPathDirty(string path) => Dirty = true;
         public void MarkAllDirty() => Dirty = true;
+        /// <summary>Setting or removing a top-level value marks it dirty; a change inside a nested tree needs MarkPathDirty.</summary>
+        public override IAttribute this[string key] { get => base[key]; set { base[key] = value; Dirty = true; } }
+        public override void RemoveAttribute(string key) { Dirty |= HasAttribute(key); base.RemoveAttribute(key); }
         public override ITreeAttribute Clone()
         {
             var t = new SyncedTreeAttribute();

@@ -226,9 +226,16 @@ namespace Vintagestory.StandIn
                 }
                 if (ce is not EntityPlayer { PlayerUID: var u } || u != OwnPlayerUid)
                 {
+                    // only the server's changes are sent, so animations the client started itself stay
                     var active = ((AnimationManager)se.AnimManager).Active;
-                    var mine = ((AnimationManager)ce.AnimManager).Active;
-                    if (!mine.SetEquals(active)) { mine.Clear(); mine.UnionWith(active); }
+                    var mine = (AnimationManager)ce.AnimManager;
+                    if (!mine.FromServer.SetEquals(active))
+                    {
+                        mine.Active.ExceptWith(mine.FromServer.Except(active));
+                        mine.Active.UnionWith(active);
+                        mine.FromServer.Clear();
+                        mine.FromServer.UnionWith(active);
+                    }
                 }
             }
             foreach (var ce in cw.LoadedEntities.Values.ToList())
@@ -399,6 +406,9 @@ namespace Vintagestory.StandIn
             };
             var src = new DamageSource { Source = EnumDamageSource.Player, Type = type, SourceEntity = sp.Entity, CauseEntity = sp.Entity };
             bool hit = target.ReceiveDamage(src, held?.AttackPower ?? 0.5f);
+            // a blade's cut bleeds on for a while
+            if (hit && type != EnumDamageType.BluntAttack && target.Alive)
+                target.GetBehavior<EntityBehaviorHealth>()?.ApplyDoTEffect(EnumDamageSource.Player, EnumDamageType.Injury, 0, 1f, TimeSpan.FromSeconds(10), 5, EnumDamageOverTimeEffectType.Bleeding);
             Flush();
             Sync();
             return hit;

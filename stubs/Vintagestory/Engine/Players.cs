@@ -82,6 +82,8 @@ namespace Vintagestory.StandIn
     {
         readonly Entity entity;
         public readonly HashSet<string> Active = new();
+        /// <summary>On a client copy: the server's animations last received.</summary>
+        public readonly HashSet<string> FromServer = new();
         public AnimationManager(Entity entity) { this.entity = entity; }
         public bool StartAnimation(string configCode)
         {
