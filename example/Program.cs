@@ -121,11 +121,6 @@ public class Session : IDisposable
                     if (inv?[I(a[4])] == null) { print("no such slot"); break; }
                     ClientSide.ClickSlot(Client, inv[I(a[4])]);
                     break;
-                case "swap":
-                    var (r, l) = (Me.Inventory.ActiveHotbarSlot, Me.Inventory.LeftHandSlot);
-                    (r.Itemstack, l.Itemstack) = (l.Itemstack, r.Itemstack);
-                    Game.Sync();
-                    break;
                 case "spawn":
                     var e = Game.Spawn(Code(a[1].Contains(':') ? a[1] : "game:" + a[1]), D(a[2]), D(a[3]), D(a[4]));
                     print($"spawned {e.Code} id {e.EntityId}");
