@@ -126,7 +126,7 @@ public class Session : IDisposable
                 case "use": Game.Use(D(a[1])); break;
                 case "rclick": Game.RightClick(); break;
                 case "hit": print(Game.Hit() ? "hit landed" : "the hit did nothing"); break;
-                case "shoot": print(Game.Shoot() ? "arrow hit" : "nothing to shoot at or with"); break;
+                case "shoot": print(Game.Shoot() ? "arrow hit" : "the shot did nothing"); break;
                 case "key": Game.KeyPress(Enum.Parse<GlKeys>(a[1], true)); break;
                 case "click": if (!OnDialog(d => d.Click(Rest(1)))) print("nothing to click: " + Rest(1)); break;
                 case "type": if (!OnDialog(d => d.Type(Rest(1)))) print("no text field"); break;
@@ -211,6 +211,7 @@ public class Session : IDisposable
         if (e.GetBehavior<EntityBehaviorHealth>() is { } h) sb.Append($"  health {h.Health:0.##}/{h.MaxHealth:0.##}");
         if (e.GetBehavior<EntityBehaviorHunger>() is { } hu) sb.Append($", saturation {hu.Saturation:0}");
         if (e.GetBehavior<EntityBehaviorBreathe>() is { } br) sb.Append($", oxygen {br.Oxygen:0}/{br.MaxOxygen:0}");
+        foreach (var d in e.GetBehavior<EntityBehaviorHealth>()?.ActiveDoTEffects ?? new()) sb.Append($"\n  damage over time: {(EnumDamageOverTimeEffectType)d.EffectType} {d.Damage:0.##} x{d.TicksLeft}");
         foreach (var cat in e.Stats.Categories.Where(c => Math.Abs(e.Stats.GetBlended(c) - 1) > 1e-4))
             sb.Append($"\n  stat {cat} {e.Stats.GetBlended(cat):0.###}");
         foreach (var (key, title) in new[] { ("alvolorActive", "effect"), ("alvolorPending", "pending") })

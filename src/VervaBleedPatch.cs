@@ -74,6 +74,7 @@ public static class VervaBleedPatch
             // Example with lhbloodrot 1.5: 10 damage over 6 seconds in 4 ticks becomes 15 damage
             // over 9 seconds in 6 ticks; Max keeps at least one tick.
             ticksNumber = Math.Max(1, (int)Math.Round(ticksNumber * mult));
+            __args[3] = totalDamage; __args[4] = totalTime; __args[5] = ticksNumber; // Harmony writes __args back over the arguments
         }
         catch (Exception) { /* не срывать ванильный ДоТ */ }
         return true;

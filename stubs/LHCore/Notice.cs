@@ -82,11 +82,12 @@ public static class LhHud
             catch (Exception) { p.Host?.Dispose(); p.Host = null; }
     }
 
-    /// The texts of the shown panels in order, "--" between panels.
+    /// The texts of the panels shown now (built as a frame would), in order, "--" between panels.
     public static List<string> Texts(ICoreClientAPI capi)
     {
         var res = new List<string>();
         if (capi == null || !huds.TryGetValue(capi, out var list)) return res;
+        Tick(list, 0);
         foreach (var p in list.Where(p => p.Host != null))
         {
             if (res.Count > 0) res.Add("--");

@@ -177,6 +177,7 @@ namespace Vintagestory.StandIn
             Server.EventApi.RunDue(ElapsedMilliseconds);
             foreach (var e in Server.GameWorld.LoadedEntities.Values.ToList()) e.OnGameTick(TickSeconds);
             if (Frame % 20 == 0) UpdatePerishables();
+            if (Frame % 20 == 0) Wounds.Burn(Server.GameWorld);
             hold?.Step(TickSeconds);
             Flush();
             Client.EventApi.RunDue(ElapsedMilliseconds);
@@ -399,6 +400,7 @@ namespace Vintagestory.StandIn
             };
             var src = new DamageSource { Source = EnumDamageSource.Player, Type = type, SourceEntity = sp.Entity, CauseEntity = sp.Entity };
             bool hit = target.ReceiveDamage(src, held?.AttackPower ?? 0.5f);
+            if (hit) Wounds.Bleed(target, sp.Inventory.ActiveHotbarSlot.Itemstack);
             Flush();
             Sync();
             return hit;
