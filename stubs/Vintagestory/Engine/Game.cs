@@ -178,6 +178,7 @@ namespace Vintagestory.StandIn
             Server.EventApi.RunDue(ElapsedMilliseconds);
             foreach (var e in Server.GameWorld.LoadedEntities.Values.ToList()) e.OnGameTick(TickSeconds);
             if (Frame % 20 == 0) UpdatePerishables();
+            if (Frame % 20 == 0) Wounds.Burn(Server.GameWorld);
             hold?.Step(TickSeconds);
             Flush();
             Client.EventApi.RunDue(ElapsedMilliseconds);
@@ -405,9 +406,7 @@ namespace Vintagestory.StandIn
             };
             var src = new DamageSource { Source = EnumDamageSource.Player, Type = type, SourceEntity = sp.Entity, CauseEntity = sp.Entity };
             bool hit = target.ReceiveDamage(src, held?.AttackPower ?? 0.5f);
-            // a blade's cut bleeds on for a while
-            if (hit && type != EnumDamageType.BluntAttack && target.Alive)
-                target.GetBehavior<EntityBehaviorHealth>()?.ApplyDoTEffect(EnumDamageSource.Player, EnumDamageType.Injury, 0, 1f, TimeSpan.FromSeconds(10), 5, EnumDamageOverTimeEffectType.Bleeding);
+            if (hit) Wounds.Bleed(target, sp.Inventory.ActiveHotbarSlot.Itemstack);
             Flush();
             Sync();
             return hit;
