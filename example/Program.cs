@@ -204,20 +204,23 @@ public class Session : IDisposable
         print(sb.ToString().TrimEnd());
     }
 
-    /// <summary>Health, saturation, oxygen, stats other than 1, and the mod's effect rows, pending effects and fx levels, as the client sees them.</summary>
+    /// <summary>Health, saturation, oxygen, body temperature, stats off their base, the mod's effect rows, pending effects, fx levels and the marks effects leave on the entity, as the client sees them.</summary>
     static string Vitals(Entity e)
     {
         var sb = new StringBuilder();
         if (e.GetBehavior<EntityBehaviorHealth>() is { } h) sb.Append($"  health {h.Health:0.##}/{h.MaxHealth:0.##}");
         if (e.GetBehavior<EntityBehaviorHunger>() is { } hu) sb.Append($", saturation {hu.Saturation:0}");
         if (e.GetBehavior<EntityBehaviorBreathe>() is { } br) sb.Append($", oxygen {br.Oxygen:0}/{br.MaxOxygen:0}");
-        foreach (var cat in e.Stats.Categories.Where(c => Math.Abs(e.Stats.GetBlended(c) - 1) > 1e-4))
+        if (e.GetBehavior<EntityBehaviorBodyTemperature>() is { } bt) sb.Append($", body {bt.CurBodyTemperature:0.#}°C");
+        foreach (var cat in e.Stats.Categories.Where(c => Math.Abs(e.Stats.Sum(c)) > 1e-4))
             sb.Append($"\n  stat {cat} {e.Stats.GetBlended(cat):0.###}");
         foreach (var (key, title) in new[] { ("alvolorActive", "effect"), ("alvolorPending", "pending") })
             foreach (var kv in e.WatchedAttributes.GetTreeAttribute(key) ?? new TreeAttribute())
                 if (kv.Value is ITreeAttribute r) sb.Append($"\n  {title} {r.GetString("effect")} ({r.GetString("verva")}, {r.GetString("mode")}) {r.GetFloat("left"):0.#}s left");
         var fxLevels = (e.WatchedAttributes.GetTreeAttribute("alvolorFx") ?? new TreeAttribute()).Where(kv => kv.Value.GetValue() is float f && f > 0);
         if (fxLevels.Any()) sb.Append("\n  fx " + string.Join(" ", fxLevels.Select(kv => $"{kv.Key}={(float)kv.Value.GetValue():0.#}")));
+        var marks = e.WatchedAttributes.Where(kv => kv.Value is not ITreeAttribute && kv.Key != "entityDead" && kv.Value.GetValue() is not (0f or false));
+        if (marks.Any()) sb.Append("\n  marks " + string.Join(" ", marks.Select(kv => $"{kv.Key}={(kv.Value.GetValue() is float f ? f.ToString("0.##", CultureInfo.InvariantCulture) : kv.Value)}")));
         return sb.ToString();
     }
 

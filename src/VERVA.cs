@@ -216,7 +216,7 @@ namespace AlvoLor
             {
                 // The notice text is looked up in the player's own language.
                 var gwp = (e as EntityPlayer)?.Player as IServerPlayer;
-                LHNotice.SendText(gwp, AlvoLorSystem.Domain, Lang.GetL(gwp.LanguageCode, "alvolor:msg-ward-block"));
+                if (gwp != null) LHNotice.SendText(gwp, AlvoLorSystem.Domain, Lang.GetL(gwp.LanguageCode, "alvolor:msg-ward-block"));
                 return;
             }
             // -1 means no source was recorded. The lookup happens at fire time and yields null if

@@ -40,8 +40,11 @@ namespace Vintagestory.API.Common.Entities
 
         public virtual void OnGameTick(float dt)
         {
+            FeetInLiquid = LiquidAt(0);
+            Swimming = FeetInLiquid && LiquidAt(1);
             foreach (var bh in SidedBehaviors.ToArray()) bh.OnGameTick(dt);
         }
+        bool LiquidAt(double dy) => World?.BlockAccessor.GetBlock(new BlockPos((int)Math.Floor(Pos.X), (int)Math.Floor(Pos.Y + dy), (int)Math.Floor(Pos.Z)))?.IsLiquid() == true;
 
         public bool IsActivityRunning(string key) => ActivityTimers.TryGetValue(key, out var until) && until > World.ElapsedMilliseconds;
         public void SetActivityRunning(string key, int milliseconds) => ActivityTimers[key] = World.ElapsedMilliseconds + milliseconds;
@@ -145,6 +148,14 @@ namespace Vintagestory.API.Common
         public override ItemSlot LeftHandItemSlot => (Player?.InventoryManager as IHandsInventoryManager)?.LeftHandSlot;
         public override ItemSlot RightHandItemSlot => Player?.InventoryManager?.ActiveHotbarSlot;
         public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager?.TryGiveItemstack(itemstack) ?? false;
+
+        /// <summary>Intoxication wears off, one whole level in two minutes.</summary>
+        public override void OnGameTick(float dt)
+        {
+            base.OnGameTick(dt);
+            float intox = WatchedAttributes.GetFloat("intoxication");
+            if (intox > 0) { WatchedAttributes.SetFloat("intoxication", Math.Max(0, intox - dt / 120)); WatchedAttributes.MarkPathDirty("intoxication"); }
+        }
     }
 
     /// <summary>What the stand-in player's inventory manager adds to the interface: the left hand.</summary>
@@ -189,8 +200,8 @@ namespace Vintagestory.API.Common
         }
         /// <summary>The sum of a category's modifiers.</summary>
         public float Sum(string category) => Tree.GetTreeAttribute(category)?.Sum(kv => kv.Value.GetValue() is float f ? f : 0) ?? 0;
-        /// <summary>Base 1 plus every modifier, as the game blends multipliers like walkspeed or hungerrate.</summary>
-        public float GetBlended(string category) => 1 + Sum(category);
+        /// <summary>Base 1 plus every modifier, as the game blends multipliers like walkspeed or hungerrate; extra points (maxhealthExtraPoints) start at 0.</summary>
+        public float GetBlended(string category) => (category.EndsWith("ExtraPoints") ? 0 : 1) + Sum(category);
         public IEnumerable<string> Categories => Tree.Select(kv => kv.Key);
     }
 
