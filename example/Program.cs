@@ -154,7 +154,7 @@ public class Session : IDisposable
 
     void Give(ItemSlot slot, string code, string count)
     {
-        slot.Itemstack = NewStack(code, count);
+        slot.Itemstack = code == null ? null : NewStack(code, count);
         slot.MarkDirty();
         Game.Sync();
     }

@@ -233,7 +233,8 @@ namespace Vintagestory.GameContent
             base.FromTreeAttributes(tree, worldAccessForResolve);
             if (tree.GetTreeAttribute("inventory") is { } inv) Inventory.FromTreeAttributes(inv, worldAccessForResolve);
         }
-        public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
+        /// <summary>Lists what the slots hold (ground storage and liquid containers show it).</summary>
+        protected void ListContents(StringBuilder dsc)
         {
             foreach (var slot in Inventory) if (!slot.Empty) dsc.AppendLine(slot.Itemstack.StackSize + "x " + slot.Itemstack.GetName());
         }
@@ -247,6 +248,7 @@ namespace Vintagestory.GameContent
         public override string InventoryClassName => "liquidcontainer";
         protected BlockEntityLiquidContainer() { }
         protected virtual ItemSlot GetAutoPushIntoSlot(BlockFacing atBlockFace, ItemSlot fromSlot) => inventory?[0];
+        public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) => ListContents(dsc);
     }
 
     /// <summary>The bucket's entity.</summary>
@@ -301,6 +303,7 @@ namespace Vintagestory.GameContent
         public BlockEntityGroundStorage() { inventory = new InventoryGeneric(4, null, null); }
         public override InventoryBase Inventory => inventory;
         public override string InventoryClassName => "groundstorage";
+        public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) => ListContents(dsc);
         public ItemSlot GetSlotAt(BlockSelection bs)
         {
             var hit = bs?.HitPosition;
