@@ -112,7 +112,6 @@ namespace Vintagestory.API.Client
     {
         public int KeyCode { get; set; }
         public bool Handled { get; set; }
-        public bool CtrlPressed, AltPressed, ShiftPressed;
     }
 
     public class MouseEvent

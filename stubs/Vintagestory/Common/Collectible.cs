@@ -55,7 +55,6 @@ namespace Vintagestory.API.Common
         public CombustibleProperties GetCombustibleProperties(IWorldAccessor world, ItemStack itemstack, BlockPos pos) => CombustibleProps;
         public int GetRandomColor(ICoreClientAPI capi, ItemStack stack) => ColorUtil.ToRgba(255, 128, 128, 128);
 
-        public int GetMaxDurability(ItemStack stack) => Durability;
         public int GetRemainingDurability(ItemStack stack) => stack.Attributes.GetInt("durability", Durability);
 
         /// <summary>Wears the stack by amount; at zero it is gone (or stays at 0 when not destroyed).</summary>
@@ -266,7 +265,6 @@ namespace Vintagestory.API.Common
     public class FoodNutritionProperties
     {
         public float Satiety;
-        public string FoodCategory;
     }
 
     public class TransitionableProperties

@@ -119,7 +119,6 @@ namespace Vintagestory.API.Common.Entities
     public class EntityDespawnData
     {
         public EnumDespawnReason Reason;
-        public DamageSource DamageSourceForDeath;
     }
 
     public interface IProjectile

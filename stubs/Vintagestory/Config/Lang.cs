@@ -28,7 +28,6 @@ namespace Vintagestory.API.Config
         public static string Get(string key, params object[] args) => Format(Find(CurrentLocale, key) ?? key, args);
         public static string GetL(string langcode, string key, params object[] args) => Format(Find(langcode, key) ?? key, args);
         public static string GetIfExists(string key, params object[] args) => Find(CurrentLocale, key) is string s ? Format(s, args) : null;
-        public static bool HasTranslation(string key) => Find(CurrentLocale, key) != null;
     }
 
     public class GlobalConstants

@@ -26,7 +26,6 @@ namespace Vintagestory.API.Datastructures
         public bool AsBool(bool defaultValue = false) => Value(defaultValue);
         public float AsFloat(float defaultValue = 0) => Value(defaultValue);
         public int AsInt(int defaultValue = 0) => Value(defaultValue);
-        public double AsDouble(double defaultValue = 0) => Value(defaultValue);
 
         /// <summary>Null when the value is not an array.</summary>
         public JsonObject[] AsArray() => token is JArray a ? a.Select(t => new JsonObject(t)).ToArray() : null;

@@ -431,6 +431,7 @@ namespace Vintagestory.StandIn
         public void Dispose()
         {
             foreach (var d in Client?.OpenedGuis.ToList() ?? []) d.TryClose(); // leaving closes the dialogs
+            Client?.EventApi.FireLeaveWorld();
             foreach (var side in new GameSide[] { Client, Server })
                 if (side != null) Each(side, s => s.Dispose());
         }

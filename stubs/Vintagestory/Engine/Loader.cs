@@ -211,10 +211,5 @@ namespace Vintagestory.StandIn
         }
 
         static string Qualify(string code, string domain) => code == null || code.Contains(':') ? code : domain + ":" + code;
-        public static bool WildcardMatch(string pattern, AssetLocation code)
-        {
-            var loc = new AssetLocation(pattern);
-            return loc.Domain == code.Domain && Matches(loc.Path, code.Path);
-        }
     }
 }

@@ -84,7 +84,6 @@ namespace Vintagestory.StandIn
 
         public void FireRunPhase(EnumServerRunPhase p) { if (phases.TryGetValue(p, out var l)) foreach (var h in l) h(); }
         public void FireEntitySpawn(Entity e) => OnEntitySpawn?.Invoke(e);
-        public void FireEntityLoaded(Entity e) => OnEntityLoaded?.Invoke(e);
         public void FireEntityDeath(Entity e, DamageSource s) => OnEntityDeath?.Invoke(e, s);
         public void FireEntityDespawn(Entity e, EntityDespawnData d) => OnEntityDespawn?.Invoke(e, d);
         public void FirePlayerJoin(IServerPlayer p) => PlayerJoin?.Invoke(p);

@@ -142,21 +142,25 @@ namespace Vintagestory.StandIn
         }
     }
 
-    /// <summary>The hotbar HUD: drawn every frame while open (what hiding the HUD acts on).</summary>
-    public class HudHotbar : GuiDialog
+    /// <summary>A HUD element of the game: drawn every frame while open (what hiding the HUD acts on).</summary>
+    public abstract class HudElement : GuiDialog
     {
         public long LastRenderedFrame = -1;
-        public HudHotbar(ICoreClientAPI capi) : base(capi) { }
-        public override string DialogCode => "hudhotbar";
+        protected HudElement(ICoreClientAPI capi) : base(capi) { }
         public override void OnRenderGUI(float deltaTime) => LastRenderedFrame = ((ClientSide)capi).Game.Frame;
     }
 
-    /// <summary>The health and hunger bars HUD.</summary>
-    public class HudStatbar : GuiDialog
+    /// <summary>The hotbar HUD.</summary>
+    public class HudHotbar : HudElement
     {
-        public long LastRenderedFrame = -1;
+        public HudHotbar(ICoreClientAPI capi) : base(capi) { }
+        public override string DialogCode => "hudhotbar";
+    }
+
+    /// <summary>The health and hunger bars HUD.</summary>
+    public class HudStatbar : HudElement
+    {
         public HudStatbar(ICoreClientAPI capi) : base(capi) { }
         public override string DialogCode => "hudstatbar";
-        public override void OnRenderGUI(float deltaTime) => LastRenderedFrame = ((ClientSide)capi).Game.Frame;
     }
 }

@@ -16,7 +16,6 @@ namespace Vintagestory.GameContent
 
     public class WaterTightContainableProps
     {
-        public bool Containable;
         public float ItemsPerLitre = 1;
         public CompositeTexture Texture;
         public FoodNutritionProperties NutritionPropsPerLitre;
