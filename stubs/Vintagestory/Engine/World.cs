@@ -80,7 +80,19 @@ namespace Vintagestory.StandIn
             if (side.Side == EnumAppSide.Server) side.Game.Client?.Blocks.ExchangeBlock(blockId, pos);
         }
 
-        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) { }
+        /// <summary>On the client the block is tesselated again: its block entity adds its meshes (recorded, not drawn).</summary>
+        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null)
+        {
+            if (side is not ClientSide client || GetBlockEntity(pos) is not { } be) return;
+            var pool = new MeshPool();
+            be.OnTesselation(pool, client);
+            client.Record($"mesh of {GetBlock(pos).Code} rebuilt ({pool.Added} added)");
+        }
+        class MeshPool : ITerrainMeshPool
+        {
+            public int Added;
+            public void AddMeshData(MeshData data, int lodLevel = 1) => Added++;
+        }
         /// <summary>On the server: the block entity's tree goes to the client's copy.</summary>
         public void MarkBlockEntityDirty(BlockPos pos)
         {
