@@ -44,7 +44,9 @@ namespace Vintagestory.API.Common.Entities
             Swimming = FeetInLiquid && LiquidAt(1);
             foreach (var bh in SidedBehaviors.ToArray()) bh.OnGameTick(dt);
         }
-        bool LiquidAt(double dy) => World?.BlockAccessor.GetBlock(new BlockPos((int)Math.Floor(Pos.X), (int)Math.Floor(Pos.Y + dy), (int)Math.Floor(Pos.Z)))?.IsLiquid() == true;
+        bool LiquidAt(double dy) => BlockAt(dy)?.IsLiquid() == true;
+        /// <summary>The block at the entity's position, dy blocks up.</summary>
+        public Block BlockAt(double dy) => World?.BlockAccessor.GetBlock(new BlockPos((int)Math.Floor(Pos.X), (int)Math.Floor(Pos.Y + dy), (int)Math.Floor(Pos.Z)));
 
         public bool IsActivityRunning(string key) => ActivityTimers.TryGetValue(key, out var until) && until > World.ElapsedMilliseconds;
         public void SetActivityRunning(string key, int milliseconds) => ActivityTimers[key] = World.ElapsedMilliseconds + milliseconds;

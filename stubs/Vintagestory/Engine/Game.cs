@@ -177,8 +177,7 @@ namespace Vintagestory.StandIn
             Frame++;
             Server.EventApi.RunDue(ElapsedMilliseconds);
             foreach (var e in Server.GameWorld.LoadedEntities.Values.ToList()) e.OnGameTick(TickSeconds);
-            if (Frame % 20 == 0) UpdatePerishables();
-            if (Frame % 20 == 0) Wounds.Burn(Server.GameWorld);
+            if (Frame % 20 == 0) { UpdatePerishables(); Wounds.Burn(Server.GameWorld); }
             hold?.Step(TickSeconds);
             Flush();
             Client.EventApi.RunDue(ElapsedMilliseconds);

@@ -143,15 +143,7 @@ namespace Vintagestory.GameContent
             set { Tree.SetFloat("currentoxygen", value); entity.WatchedAttributes.MarkPathDirty("oxygen"); }
         }
         /// <summary>No liquid block at eye height.</summary>
-        public bool HasAir
-        {
-            get
-            {
-                var p = entity.Pos;
-                var b = entity.World.BlockAccessor.GetBlock(new BlockPos((int)Math.Floor(p.X), (int)Math.Floor(p.Y + entity.EyeHeight), (int)Math.Floor(p.Z)));
-                return b == null || !b.IsLiquid();
-            }
-        }
+        public bool HasAir => entity.BlockAt(entity.EyeHeight)?.IsLiquid() != true;
 
         public override void OnGameTick(float deltaTime)
         {

@@ -23,7 +23,7 @@ namespace Vintagestory.GameContent
         public static void Burn(GameWorld world)
         {
             foreach (var e in world.LoadedEntities.Values.Where(e => e.Alive).ToList())
-                if (world.BlockAccessor.GetBlock(new BlockPos((int)Math.Floor(e.Pos.X), (int)Math.Floor(e.Pos.Y), (int)Math.Floor(e.Pos.Z))) is BlockFire)
+                if (e.BlockAt(0) is BlockFire)
                     e.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Block, Type = EnumDamageType.Fire }, 1);
         }
     }
