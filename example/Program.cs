@@ -140,6 +140,7 @@ public class Session : IDisposable
                 case "type": if (!OnDialog(d => d.Type(Rest(1)))) print("no text field"); break;
                 case "craft": print(Crafting.Craft(Game, Code(a[1])) ?? "crafted " + a[1]); break;
                 case "join": Game.Join(a[1], 3, 1, 0); break;
+                case "leave": Game.Leave(Game.OwnPlayerUid); break;
                 case "tick": Game.RunSeconds(D(a[1])); break;
                 case "hours":
                     double until = Game.Calendar.TotalHours + D(a[1]);

@@ -899,7 +899,7 @@ namespace AlvoLor
             var names = new List<string>(); int want = 0; int total = 0;
             // Only recipes that still have step next contribute. want is the largest dose among
             // them, total the longest recipe, and names the distinct herb names.
-            foreach (VervaBrewRecipe r in VervaBrew.Candidates(Seq, litres, null, LiquidCode))
+            foreach (VervaBrewRecipe r in VervaBrew.Candidates(Seq, litres, CurSlot >= 0 ? CurCode : null, LiquidCode))
             {
                 if (r.Steps.Count <= next) continue;
                 total = System.Math.Max(total, r.Steps.Count);
@@ -932,7 +932,7 @@ namespace AlvoLor
                 // The possible results are listed only when there are between one and four of
                 // them.
                 var may = new List<string>();
-                foreach (VervaBrewRecipe r in VervaBrew.Candidates(Seq, litres, null, LiquidCode))
+                foreach (VervaBrewRecipe r in VervaBrew.Candidates(Seq, litres, CurSlot >= 0 ? CurCode : null, LiquidCode))
                 {
                     string vn = AlvoLorSystem.Get(r.Verva)?.Name() ?? r.Verva;
                     if (!may.Contains(vn)) may.Add(vn);

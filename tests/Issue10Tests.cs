@@ -143,7 +143,7 @@ public class Issue10Tests
         for (int i = 0; i < 3; i++) Run(s, "key " + Wrong(s), "tick 0.5");
         var notices = lines.Where(l => l.StartsWith("[notice]")).ToList();
         int cuts = notices.Count(n => n == "[notice] You cut yourself!");
-        Assert.InRange(cuts, 0, 1);
+        Assert.Equal(1, cuts);
         Assert.Equal(3, cuts + notices.Count(n => n.StartsWith("[notice] Careful!")));
         Assert.Equal(cuts == 1, Effects(Me(s)).Contains("slowbleed"));
         Assert.Equal("[notice] The rag slips.", notices.Last());

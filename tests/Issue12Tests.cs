@@ -43,6 +43,26 @@ public class Issue12Tests
     }
 
     [Fact]
+    public void RetchingBlocksTheHeldUseAndTheHitUntilItEnds()
+    {
+        var lines = new List<string>();
+        using var s = new Session(lines.Add);
+        s.Run("give vial-bane");
+        s.Run("use 1.6");
+        s.Run("spawn wolf 2 1 0");
+        s.Run("look entity 2");
+        s.Run("tick 11");
+        var vial = s.Game.Server.PlayerNamed(s.Game.OwnPlayerUid).Inventory.ActiveHotbarSlot;
+        s.Run("use 1.6");
+        s.Run("hit");
+        Assert.Equal(2, vial.Itemstack.Attributes.GetInt("doses"));
+        Assert.Equal("the hit did nothing", lines.Last());
+        s.Run("tick 60");
+        s.Run("hit");
+        Assert.Equal("hit landed", lines.Last());
+    }
+
+    [Fact]
     public void ThrottleRaisesTheHeartRateWithBeats()
     {
         var lines = new List<string>();
@@ -81,7 +101,7 @@ public class Issue12Tests
     {
         var lines = new List<string>();
         using var s = new Session(lines.Add);
-        s.Run("tick 2");      // both sides have added the mod's animations
+        s.Run("tick 1");      // the client has added the mod's animations, the server not yet
         s.Run("left game:bread");
         s.Run("give vial-gill");
         var me = Server(s, s.Game.OwnPlayerUid);

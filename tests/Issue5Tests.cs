@@ -71,7 +71,7 @@ public class Issue5Tests
 
     [Theory]
     [InlineData("dream", 7, 70, "[notice] Your eyelids grow heavy.", "effect drowse (dream, drink)|effect morok (dream, drink)|fx morok=1 drowsy=|stat walkspeed 0.")]
-    [InlineData("shiver", 2, 70, "[notice] Fever and trembling take you.", "stat walkspeed 0.75|stat rangedWeaponsAcc 0.5|stat miningSpeedMul 0.8|fx fever=1 tremor=1")]
+    [InlineData("shiver", 2, 70, "[notice] Fever and trembling take you.", "stat walkspeed 0.75|stat rangedWeaponsAcc 0.5|stat miningSpeedMul 0.8|fx fever=1 tremor=1|camera shake ")]
     [InlineData("blight", 2, 40, "[notice] Your throat tightens.", "effect throttle (blight, drink)|stat walkspeed 0.75|fx throttle=")]
     [InlineData("clear", 1, 62, "[notice] Nothing to cure.", "effect ward (clear, drink)|marks alvolorWard=True")]
     [InlineData("owl", 2, 62, "[chat] The night looks bright.", "effect nightvision (owl, drink)|fx owl=")]
@@ -211,10 +211,10 @@ public class Issue5Tests
         var me = Me(s);
         float ague = Row(me, "ague@shiver").GetFloat("left");
         float due = me.WatchedAttributes.GetTreeAttribute(VervaPending.AttrKey).GetTreeAttribute("p0").GetFloat("left");
-        s.Game.Leave(s.Game.OwnPlayerUid);
+        s.Run("leave");
         s.Run("tick 30");
         Assert.DoesNotContain("[notice] You feel sick.", lines);
-        s.Game.Join("Player");
+        s.Run("join Player");
         me = Me(s);
         Assert.Equal(ague, Row(me, "ague@shiver").GetFloat("left"));
         Assert.Equal(-0.5f, Stat(me, "rangedWeaponsAcc", "alvolor-tremor"));
@@ -240,11 +240,11 @@ public class Issue5Tests
         s.Run("tick 4");                                     // p0 has fired, p1 waits
         var root = me.WatchedAttributes.GetTreeAttribute(VervaPending.AttrKey);
         Assert.Equal("p1", root.Single().Key);
-        Drink(s, "bane");
-        Assert.InRange(root.GetTreeAttribute("p0").GetFloat("left"), 9.5f, 10f);
+        var ctx = new VervaEffectContext { Api = s.Game.Server, Target = me, Verva = "bane", Mode = "drink", Spec = new JsonObject(JObject.Parse("{}")) };
+        VervaPending.Add(ctx, "nausea", 10);                 // retching, the player can't drink now
+        Assert.Equal(10f, root.GetTreeAttribute("p0").GetFloat("left"));
         Assert.Equal(2, Pending(me));
 
-        var ctx = new VervaEffectContext { Api = s.Game.Server, Target = me, Verva = "bane", Mode = "drink", Spec = new JsonObject(JObject.Parse("{}")) };
         for (int i = 0; i < VervaPending.MaxPerEntity + 5; i++) VervaPending.Add(ctx, "nausea", 100);
         Assert.Equal(VervaPending.MaxPerEntity, Pending(me));
         Assert.Single(s.Game.Lines, l => l.Contains(" Warning]") && l.Contains("[alvolor]"));

@@ -60,6 +60,15 @@ public class Issue8Tests
     }
 
     [Fact]
+    public void ASneakingClickWithAnEmptyHandTakesEveryHerbOffTheRack()
+    {
+        var lines = new List<string>();
+        using var s = Start(lines, "place dryingrack 1 1 0", "look 1 1 0", "give herb-sage-fresh 3", "use 0.1", "use 0.1", "use 0.1", "give", "sneak on", "rclick");
+        Assert.True(Rack(s, 0).Empty && Rack(s, 1).Empty && Rack(s, 2).Empty);
+        Assert.Equal(("alvolor:herb-sage-fresh", 3), (Code(Me(s).Inventory.ActiveHotbarSlot), Me(s).Inventory.ActiveHotbarSlot.StackSize));
+    }
+
+    [Fact]
     public void HangingUnderABlockDriesAndComesDownWithTheBlockAbove()
     {
         var lines = new List<string>();

@@ -66,7 +66,7 @@ public class Issue9Tests
         Assert.Equal("brewraw-bane", brew.Collectible.Code.Path);
         var arg = be.ResultArg.Split('|');
         Assert.Equal(("bane", "0"), (arg[0], arg[2]));
-        Assert.Equal(Math.Max(5, (int)Math.Round(100 * float.Parse(arg[1]) / 100 * 0.1 / 5) * 5), brew.StackSize);
+        Assert.Equal(10, brew.StackSize);
         Assert.False(be.Brewing);
         s.Run("show");
         var shown = string.Join("\n", lines);
@@ -77,6 +77,17 @@ public class Issue9Tests
         Assert.Contains(s.Game.OwnPlayerUid, be.Inventory.OpenedByPlayerGUIds);
         s.Run("key Escape");
         Assert.DoesNotContain(s.Game.OwnPlayerUid, be.Inventory.OpenedByPlayerGUIds);
+    }
+
+    [Fact]
+    public void TheNextStepHintCountsTheHerbThatIsDissolving()
+    {
+        var lines = new List<string>();
+        using var s = Cauldron(lines);
+        LightAndDropRue(s);
+        s.Run("tick 1");
+        s.Run("show");
+        Assert.Contains("  Step 2 of 2: add Ground sage\n  May become: Bane\n", lines.Last());
     }
 
     [Fact]

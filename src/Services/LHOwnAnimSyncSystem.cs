@@ -36,6 +36,7 @@ namespace AlvoLor.Services
             {
                 var am = p.Entity?.AnimManager;
                 if (am == null) return;
+                VervaAnims.Ensure(p.Entity);
                 foreach (var c in m.Stop.Where(Synced)) am.StopAnimation(c);
                 foreach (var c in m.Start.Where(Synced)) if (!am.IsAnimationActive(c)) am.StartAnimation(c);
             });

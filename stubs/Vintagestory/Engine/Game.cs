@@ -327,9 +327,10 @@ namespace Vintagestory.StandIn
         }
         Hold hold;
 
-        /// <summary>The right button held for that long, then released: block first (unless sneaking), else the held item.</summary>
+        /// <summary>The right button held for that long, then released: block first (unless sneaking), else the held item; nothing when the client's action handlers stop the press.</summary>
         public void Use(double seconds)
         {
+            if (Client.FireInWorldAction(EnumEntityAction.InWorldRightMouseDown, true)) { RunSeconds(seconds); return; }
             hold = new Hold();
             foreach (GameSide side in new GameSide[] { Client, Server })
             {
@@ -386,6 +387,7 @@ namespace Vintagestory.StandIn
         /// <summary>A melee hit of the own player on the aimed entity.</summary>
         public bool Hit()
         {
+            if (Client.FireInWorldAction(EnumEntityAction.InWorldLeftMouseDown, true)) return false;
             var cp = OwnOn(Client);
             var sp = OwnOn(Server);
             var target = sp.CurrentEntitySelection?.Entity;

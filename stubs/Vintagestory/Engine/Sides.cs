@@ -85,10 +85,12 @@ namespace Vintagestory.StandIn
             if (HotKeysByCode.TryGetValue(hotkeyCode, out var hk)) hk.Handler = handler;
         }
         public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => HotKeysByCode.TryGetValue(toggleKeyCombinationCode, out var hk) ? hk : null;
-        public void FireInWorldAction(EnumEntityAction action, bool on)
+        /// <summary>An action press or release; true when a handler stopped it (PreventSubsequent).</summary>
+        public bool FireInWorldAction(EnumEntityAction action, bool on)
         {
             var h = EnumHandling.PassThrough;
             InWorldAction?.Invoke(action, on, ref h);
+            return h == EnumHandling.PreventSubsequent;
         }
 
         /// <summary>A key press: the mods' key event, then the open dialogs (newest first), then the hotkeys.</summary>
