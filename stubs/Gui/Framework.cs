@@ -47,7 +47,6 @@ public abstract class State
 {
     public StatefulWidget Widget { get; internal set; }
     public Element Element { get; internal set; }
-    public bool Mounted => Element is { Mounted: true };
 
     public virtual void InitState() { }
     public abstract Widget Build(BuildContext context);

@@ -9,7 +9,6 @@ public enum HitTestBehavior { DeferToChild, Opaque, Translucent }
 public class BoxStyle
 {
     public Vector4? Color { get; set; }
-    public float? Width { get; set; }
     public float? Height { get; set; }
     public EdgeInsets? Padding { get; set; }
     public HitTestBehavior? HitTestBehavior { get; set; }

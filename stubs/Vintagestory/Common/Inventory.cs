@@ -22,7 +22,6 @@ namespace Vintagestory.API.Common
         public EnumItemClass Class => Collectible.ItemClass;
         public Item Item => Collectible as Item;
         public Block Block => Collectible as Block;
-        public int Id => Collectible.Id;
         public int StackSize { get; set; }
         public ITreeAttribute Attributes { get; set; } = new TreeAttribute();
         public JsonObject ItemAttributes => Collectible.Attributes;

@@ -166,10 +166,9 @@ namespace Vintagestory.API.Datastructures
     /// <summary>A tree whose changes are sent to the other side when a path is marked dirty.</summary>
     public class SyncedTreeAttribute : TreeAttribute
     {
-        /// <summary>Set by MarkPathDirty/MarkAllDirty; the stand-in game copies the tree to the client and clears it.</summary>
+        /// <summary>Set by MarkPathDirty; the stand-in game copies the tree to the client and clears it.</summary>
         public bool Dirty;
         public void MarkPathDirty(string path) => Dirty = true;
-        public void MarkAllDirty() => Dirty = true;
         /// <summary>Setting or removing a top-level value marks it dirty; a change inside a nested tree needs MarkPathDirty.</summary>
         public override IAttribute this[string key] { get => base[key]; set { base[key] = value; Dirty = true; } }
         public override void RemoveAttribute(string key) { Dirty |= HasAttribute(key); base.RemoveAttribute(key); }

@@ -18,7 +18,6 @@ namespace Vintagestory.GameContent
         public DoTEffectKind(int v) { this.v = v; }
         public static implicit operator int(DoTEffectKind k) => k.v;
         public static implicit operator EnumDamageOverTimeEffectType(DoTEffectKind k) => (EnumDamageOverTimeEffectType)k.v;
-        public static implicit operator DoTEffectKind(int v) => new(v);
         public static implicit operator DoTEffectKind(EnumDamageOverTimeEffectType v) => new((int)v);
     }
 

@@ -37,7 +37,6 @@ namespace Vintagestory.API.MathTools
         public Vec3d Set(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
         public Vec3d Mul(double val) { X *= val; Y *= val; Z *= val; return this; }
         public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public double DistanceTo(Vec3d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
         public override string ToString() => $"{X:0.##}, {Y:0.##}, {Z:0.##}";
     }
 
