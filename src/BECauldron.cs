@@ -914,15 +914,15 @@ namespace AlvoLor
             // list.
             string txt = Lang.Get(CurSlot >= 0 ? "alvolor:cauldron-next-step" : "alvolor:cauldron-wait-step", next + 1, total, string.Join(" / ", names));
             // выложено меньше дозы - подсказываем, сколько нужно
-            if (CurSlot < 0 && want > 0)
+            if (CurSlot >= 0 && StepWant > 0)
             {
-                // Only the first herb slot whose herb is one of the listed options is checked, and
-                // a shortfall against want is reported.
+                // Only the first herb slot whose herb is the one in progress is checked, and a
+                // shortfall against the step's dose is reported.
                 for (int i = HerbFirst; i < HerbFirst + HerbCount; i++)
                 {
                     ItemStack s = inventory[i].Itemstack;
-                    if (s == null || !names.Contains(StackName(s.Collectible.Code))) continue;
-                    if (s.StackSize < want) txt += " " + Lang.Get("alvolor:cauldron-need-more", want, s.StackSize);
+                    if (s == null || !s.Collectible.Code.Equals(CurCode)) continue;
+                    if (s.StackSize < StepWant) txt += " " + Lang.Get("alvolor:cauldron-need-more", StepWant, s.StackSize);
                     break;
                 }
             }

@@ -177,7 +177,7 @@ namespace AlvoLor
             var rot = world.GetItem(new AssetLocation("game:rot"));
             if (rot != null)
                 world.SpawnItemEntity(new ItemStack(rot), poof);
-            world.PlaySoundAt(new AssetLocation("game:sounds/effect/water-pour"), byEntity, player, true, 8, 0.4f);
+            world.PlaySoundAt(new AssetLocation("game:sounds/effect/water-pour"), byEntity, null, true, 8, 0.4f);
             // сетка изнашивается с каждым процеживанием
             DamageItem(world, byEntity, slot);
             slot.MarkDirty();

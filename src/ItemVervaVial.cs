@@ -252,7 +252,7 @@ public class ItemVervaVial : Item {
             else
                 vialSlot.Itemstack.Attributes.SetInt("doses", left);
             vialSlot.MarkDirty();
-            byEntity.World.PlaySoundAt(new AssetLocation("game:sounds/effect/water-pour"), byEntity, sp, true, 8f, 0.5f);
+            byEntity.World.PlaySoundAt(new AssetLocation("game:sounds/effect/water-pour"), byEntity, null, true, 8f, 0.5f);
             // The success text goes to chat only for a player; failures go through LHNotice
             // instead.
             if (ok != null && sp != null) sp.SendMessage(GlobalConstants.GeneralChatGroup, ok, EnumChatType.Notification);
@@ -921,7 +921,7 @@ public class ItemVervaVial : Item {
             if (slot.Itemstack == null) return;
             // Seal reads the freshness left after that update, which is the value Unseal later
             // returns.
-            Seal(s);
+            Seal(slot.Itemstack);
             slot.MarkDirty();
             byEntity.World.PlaySoundAt(new AssetLocation("game:sounds/sizzle"), byEntity, null, true, 8f);
             // The argument is SealHours / OpenGraceHours = 72 / 24 = 3.

@@ -106,7 +106,7 @@ public class BELHDryingRack : BlockEntityContainer
             slot?.Itemstack?.Attributes.RemoveAttribute(HoursKey);
     }
 
-    private void OnSlotModified(int slot) { meshDirty = true; MarkDirty(false); }
+    private void OnSlotModified(int slot) { meshDirty = true; MarkDirty(true); }
 
     private void OnDryTick(float dt)
     {

@@ -3,8 +3,8 @@
  * same target, source, mode and strength, a cached spec without msg, and the Data subtree "p0",
  * "p1" and so on. The duration is that of the longest part. OnTick sends the combo's msg once its
  * own wait is up and then drives each part, marking a part "ended" when its next tick would pass
- * that part's duration so it is neither ticked nor ended again. OnEnd still calls OnEnd on every
- * part.
+ * that part's duration, taken once, so it is neither ticked nor ended again. OnEnd calls OnEnd on
+ * every part not yet ended.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -69,9 +69,11 @@ public class VervaComboEffect : VervaWaitEffect
             var s = Sub(ctx, i);
             if (s.Data.GetBool("ended", false)) continue;
             float t = s.Data.GetFloat("t", 0f);
-            // The check comes before the tick: a part with duration 10, at t 9.9 and dt 0.2, gets
-            // OnEnd this tick instead of OnTick.
-            if (t + dt > parts[i].DurationSeconds(s))
+            // The part's duration is taken once and kept in its Data, so a varied one is not
+            // rolled again. The check comes before the tick: a part with duration 10, at t 9.9
+            // and dt 0.2, gets OnEnd this tick instead of OnTick.
+            if (!s.Data.HasAttribute("dur")) s.Data.SetFloat("dur", parts[i].DurationSeconds(s));
+            if (t + dt > s.Data.GetFloat("dur"))
             {
                 s.Data.SetBool("ended", true);
                 parts[i].OnEnd(s);
@@ -83,6 +85,6 @@ public class VervaComboEffect : VervaWaitEffect
 
     public override void OnEnd(VervaEffectContext ctx)
     {
-        for (int i = 0; i < parts.Length; i++) parts[i].OnEnd(Sub(ctx, i));
+        for (int i = 0; i < parts.Length; i++) if (!Sub(ctx, i).Data.GetBool("ended", false)) parts[i].OnEnd(Sub(ctx, i));
     }
 }

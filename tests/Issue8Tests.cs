@@ -47,6 +47,7 @@ public class Issue8Tests
         s.Run("use 0.1");
         Assert.Equal("alvolor:herb-sage-fresh", Code(Rack(s, 0)));
         Assert.Equal(1, Me(s).Inventory.ActiveHotbarSlot.StackSize);
+        Assert.Contains("mesh of alvolor:dryingrack rebuilt (1 added)", s.Game.Client.Records);
         s.Run("hours 1");
         s.Run("show");
         Assert.Contains("  Fresh sage — Drying, 2 hours left", lines.Last());

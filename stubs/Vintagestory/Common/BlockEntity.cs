@@ -29,7 +29,7 @@ namespace Vintagestory.API.Common
         }
 
         /// <summary>On the server: sends this block entity's tree to the clients.</summary>
-        public void MarkDirty(bool redrawOnClient = false, IPlayer skipPlayer = null) => (Api?.World.BlockAccessor as Vintagestory.StandIn.BlockAccessor)?.MarkBlockEntityDirty(Pos);
+        public void MarkDirty(bool redrawOnClient = false, IPlayer skipPlayer = null) => (Api?.World.BlockAccessor as Vintagestory.StandIn.BlockAccessor)?.MarkBlockEntityDirty(Pos, redrawOnClient);
 
         public virtual void Initialize(ICoreAPI api) { Api = api; }
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }

@@ -93,10 +93,12 @@ namespace Vintagestory.StandIn
             public int Added;
             public void AddMeshData(MeshData data, int lodLevel = 1) => Added++;
         }
-        /// <summary>On the server: the block entity's tree goes to the client's copy.</summary>
-        public void MarkBlockEntityDirty(BlockPos pos)
+        /// <summary>On the server: the block entity's tree goes to the client's copy, which is tesselated again when asked.</summary>
+        public void MarkBlockEntityDirty(BlockPos pos, bool redrawOnClient = false)
         {
-            if (side.Side == EnumAppSide.Server) side.Game.Client?.SyncBlockEntity(pos, GetBlockEntity(pos));
+            if (side.Side != EnumAppSide.Server) return;
+            side.Game.Client?.SyncBlockEntity(pos, GetBlockEntity(pos));
+            if (redrawOnClient) side.Game.Client?.Blocks.MarkBlockDirty(pos);
         }
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
             => GetBlock(pos).OnBlockBroken(World, pos, byPlayer, dropQuantityMultiplier);
