@@ -28,7 +28,7 @@ namespace Vintagestory.API.Common
             listeners.Clear();
         }
 
-        /// <summary>On the server: sends this block entity's tree to the clients.</summary>
+        /// <summary>On the server: sends this block entity's tree to the clients, which redraw the block when asked.</summary>
         public void MarkDirty(bool redrawOnClient = false, IPlayer skipPlayer = null) => (Api?.World.BlockAccessor as Vintagestory.StandIn.BlockAccessor)?.MarkBlockEntityDirty(Pos, redrawOnClient);
 
         public virtual void Initialize(ICoreAPI api) { Api = api; }
