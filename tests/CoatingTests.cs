@@ -10,7 +10,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.GameContent;
 using Xunit;
 
-public class Issue10Tests
+public class CoatingTests
 {
     static readonly Dictionary<string, string> Arrows = new() { ["↑"] = "Up", ["→"] = "Right", ["↓"] = "Down", ["←"] = "Left" };
 

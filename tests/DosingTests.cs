@@ -7,7 +7,7 @@ using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Xunit;
 
-public class Issue6Tests
+public class DosingTests
 {
     readonly List<string> lines = new();
 

@@ -7,7 +7,7 @@ using Vintagestory.GameContent;
 using Vintagestory.StandIn;
 using Xunit;
 
-public class Issue8Tests
+public class HerbToolTests
 {
     static GamePlayer Me(Session s) => s.Game.Server.PlayerNamed(s.Game.OwnPlayerUid);
     static string Code(ItemSlot slot) => slot.Itemstack?.Collectible.Code.ToString();

@@ -6,7 +6,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.StandIn;
 using Xunit;
 
-public class Issue7Tests
+public class SealingTests
 {
     static ItemSlot Hand(Session s, bool left = false)
     {

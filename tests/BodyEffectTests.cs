@@ -8,7 +8,7 @@ using Vintagestory.GameContent;
 using Vintagestory.StandIn;
 using Xunit;
 
-public class Issue12Tests
+public class BodyEffectTests
 {
     static string Show(Session s, List<string> lines)
     {

@@ -10,12 +10,12 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Xunit;
 
-public class Issue11Tests
+public class BookTests
 {
     readonly List<string> lines = new();
 
     // The last chapter read is kept in a static field; every test starts from a fresh one.
-    public Issue11Tests() => typeof(GuiDialogVervaBook).GetField("lastId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+    public BookTests() => typeof(GuiDialogVervaBook).GetField("lastId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
     /// Gives the book (with other chapters on the client's item when given) and opens it.
     Session Open(string chapters = null)

@@ -10,7 +10,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Xunit;
 
-public class Issue9Tests
+public class CauldronTests
 {
     static readonly BlockPos At = new(2, 1, 0);
     static AssetLocation Rue => VervaBrew.HerbCode("rue");

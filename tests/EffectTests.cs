@@ -8,7 +8,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.GameContent;
 using Xunit;
 
-public class Issue5Tests
+public class EffectTests
 {
     static EntityPlayer Me(Session s) => s.Game.Server.PlayerNamed(s.Game.OwnPlayerUid).Entity;
     static ITreeAttribute Rows(Entity e) => e.WatchedAttributes.GetTreeAttribute(VervaActive.AttrKey);
