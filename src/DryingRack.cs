@@ -134,13 +134,12 @@ public class BELHDryingRack : BlockEntityContainer
             var hr = (int)H0;
             // The dried item is found by setting the state variant to dried; if no such item
             // exists, the stack stays fresh and keeps counting.
-            if (H >= dryHours && Api.World.GetItem(stack.Collectible.CodeWithVariant("state", "dried")) is { } awayItem)
+            if (H >= dryHours && Api.World.GetItem(stack.Collectible.CodeWithVariant("state", "dried")) is { } driedItem)
             {
-                var n = stack.StackSize;
                 stack.Attributes.RemoveAttribute(HoursKey);
                 // A new stack of the same size replaces the fresh one, so none of the fresh
                 // stack's attributes carry over; MarkDirty(true) redraws the block.
-                slot.Itemstack = new ItemStack(awayItem, n);
+                slot.Itemstack = new ItemStack(driedItem, stack.StackSize);
                 slot.MarkDirty();
                 meshDirty = true;
                 MarkDirty(true);
