@@ -467,8 +467,7 @@ namespace AlvoLor
             // its content is the same. Without containable properties, ItemsPerLitre falls back to
             // 1.
             if (c == liqColl && liqRecipes == VervaBrew.Recipes) return;
-            var tmp = new ItemStack(c, 1);
-            liqPerLitre = BlockLiquidContainerBase.GetContainableProps(tmp)?.ItemsPerLitre ?? 1f;
+            liqPerLitre = BlockLiquidContainerBase.GetContainableProps(new ItemStack(c, 1))?.ItemsPerLitre ?? 1f;
             liqBrew = c.Code != null && IsBrewLiquidRaw(c.Code);
             liqColl = c;
             liqRecipes = VervaBrew.Recipes;
@@ -664,7 +663,7 @@ namespace AlvoLor
 
             // The step is recorded with its final herb count, the herb is removed, and the
             // current-step fields are cleared for the next herb.
-            Seq.Add(new System.ValueTuple<AssetLocation, int>(CurCode, herb.StackSize));
+            Seq.Add((CurCode, herb.StackSize));
             inventory[slot].Itemstack = null;
             inventory[slot].MarkDirty();
             CurSlot = -1; CurCode = null; Progress = 0; Need = 0;
@@ -1120,7 +1119,7 @@ namespace AlvoLor
             {
                 int star = chunk.LastIndexOf('*');
                 if (star > 0 && int.TryParse(chunk.Substring(star + 1), out int q))
-                    Seq.Add(new System.ValueTuple<AssetLocation, int>(new AssetLocation(chunk.Substring(0, star)), q));
+                    Seq.Add((new AssetLocation(chunk.Substring(0, star)), q));
             }
             CurSlot = tree.GetInt("curSlot", -1);
             string curCode = tree.GetString("curCode", null);

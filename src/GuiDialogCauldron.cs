@@ -82,7 +82,7 @@ public class GuiDialogCauldron : LhBlockDialog
         // maps temperature from 20 to 96, so a PotTemp of 58 gives (58-20)/76 = 0.5.
         return Col(8f, new SizedBox(width, null, Txt(name, T.OneLine(T.Title(19f, Pal.A(col, pulse))))),
             be.Boiling
-                ? new Tube(0f, col, width, 2f, new[] { (0.38f, Pal.Hex("8ca8d6")), (0.62f, Pal.Hex("88d470")), (1f, Pal.Hex("e6684c")) }, be.Boil)
+                ? new Tube(0f, col, width, 2f, new[] { (BECauldron.EvenFrom, Pal.Hex("8ca8d6")), (BECauldron.EvenTo, Pal.Hex("88d470")), (1f, Pal.Hex("e6684c")) }, be.Boil)
                 : new Tube(Math.Clamp((be.PotTemp - 20f) / 76f, 0f, 1f), Pal.Fire, width, 2f));
     }
 
@@ -128,7 +128,7 @@ public class GuiDialogCauldron : LhBlockDialog
         var window = be.Brewing && be.StepMax > 0 ? new[] { be.StepMin / 1400f, Math.Min(be.StepMax, 1400f) / 1400f } : null;
 
         // Slot 0 holds the liquid, slot 1 the herb and slot 8 the fuel.
-        var contents = be.Inventory[0].Itemstack;
+        var contents = be.Inventory[BECauldron.LiquidSlot].Itemstack;
         var ofWater = contents is null
             ? Lang.Get("alvolor:cauldron-empty", be.CapacityLitres)
             : Lang.Get("alvolor:cauldron-liquid", Math.Round(be.Litres, 1), be.CapacityLitres, contents.GetName());
@@ -151,7 +151,7 @@ public class GuiDialogCauldron : LhBlockDialog
             Col(8f,
                 Section(Lang.Get("alvolor:cgui-slot-herbs")),
                 RowTop(Gap,
-                    Slot(be.Inventory[1], slots, null, 48f),
+                    Slot(be.Inventory[BECauldron.DropSlot], slots, null, 48f),
                     new SizedBox(Rw, null, now)),
                 warn is not null ? new SizedBox(Wd, null, Txt(Lang.Get("alvolor:" + warn), T.Strong(Gap, Pal.Danger))) : null,
                 done),
@@ -159,7 +159,7 @@ public class GuiDialogCauldron : LhBlockDialog
             Col(8f,
                 Section(Lang.Get("alvolor:cgui-sec-fire")),
                 RowTop(Gap,
-                    Slot(be.Inventory[8], slots, null, 48f),
+                    Slot(be.Inventory[BECauldron.FuelSlot], slots, null, 48f),
                     new SizedBox(Rw, null, gauges)),
                 new SizedBox(Wd, null, Txt(fire, T.Body(Gap, be.Burning ? Pal.Muted : Pal.ParchmentDim)))),
 
@@ -208,7 +208,7 @@ public class GuiDialogCauldron : LhBlockDialog
         if (be.Brewing)
         {
             // The misses line shows quality as a percentage and the streak out of 3.
-            if (be.FoamMisses > 0) parts.Add(Txt(Lang.Get("alvolor:cauldron-misses", be.FoamMisses, Math.Round(be.Quality * 100f), be.Streak, 3), T.Body(Gap, Pal.Danger)));
+            if (be.FoamMisses > 0) parts.Add(Txt(Lang.Get("alvolor:cauldron-misses", be.FoamMisses, Math.Round(be.Quality * 100f), be.Streak, BECauldron.MaxStreak), T.Body(Gap, Pal.Danger)));
             if (be.DropBurns > 0) parts.Add(Txt(Lang.Get("alvolor:cauldron-burnt-drop", be.DropBurns), T.Body(Gap, Pal.Danger)));
         }
         else if (be.Result is not null)

@@ -292,10 +292,10 @@ public class ItemVervaStirrer : Item
         }
 
         // A non-player entity stirs with a null player.
-        var c = byEntity is EntityPlayer ep ? ep.Player : null;
+        var player = byEntity is EntityPlayer ep ? ep.Player : null;
         // Stir returns null on success, which wears the tool; otherwise it returns a lang key
         // suffix that is sent as a notice, with no wear. The sound plays in both cases.
-        var note = be.Stir(c);
+        var note = be.Stir(player);
         api.World.PlaySoundAt(new AssetLocation("game:sounds/effect/water-pour"), blockSel.Position, 0, null, true, 12, 0.35f);
         if (note == null)
         {
@@ -303,7 +303,7 @@ public class ItemVervaStirrer : Item
             slot.MarkDirty();
             return;
         }
-        if (c is IServerPlayer s) LHNotice.Send(s, "alvolor-stir", "alvolor:" + note);
+        if (player is IServerPlayer s) LHNotice.Send(s, "alvolor-stir", "alvolor:" + note);
     }
 
     public override bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection? blockSel, EntitySelection? entitySel)
