@@ -277,7 +277,7 @@ public class CauldronFx
     private (double, double, double) Ring(double r, double ang = double.NaN)
     {
         if (double.IsNaN(ang)) ang = R * Math.PI * 2;
-        return (0.5 + Math.Cos(ang) * r, 0.5 + Math.Sin(ang) * r, ang);
+        return (Cx + Math.Cos(ang) * r, Cz + Math.Sin(ang) * r, ang);
     }
 
     /// <summary>
@@ -381,10 +381,9 @@ public class CauldronFx
     {
         var ep = capi.World.Player?.Entity?.Pos;
         if (ep == null) { dist2 = double.MaxValue; return 0; }
-        double dx = ep.X - (be.Pos.X + 0.5), dy = ep.Y - (be.Pos.Y + 0.5), dz = ep.Z - (be.Pos.Z + 0.5);
+        double dx = ep.X - (be.Pos.X + Cx), dy = ep.Y - (be.Pos.Y + 0.5), dz = ep.Z - (be.Pos.Z + Cz);
         dist2 = dx * dx + dy * dy + dz * dz;
-        var blur = ParticleLevel();
-        return (dist2 < 20 * 20 ? 1f : dist2 < 40 * 40 ? 0.4f : 0f) * blur;
+        return (dist2 < FullDist * FullDist ? 1f : dist2 < FarDist * FarDist ? 0.4f : 0f) * ParticleLevel();
     }
 
     private float ParticleLevel()
@@ -403,8 +402,8 @@ public class CauldronFx
     {
         bool lit = be.Block?.Variant?["state"] == "lit";
         lod = Lod(out double dist2);
-        UpdateSound(lit && dist2 < 24 * 24);
-        UpdateBoilSound(dt, lod > 0 && dist2 < 24 * 24 && be.Boiling && be.Litres > 0);
+        UpdateSound(lit && dist2 < SoundDist * SoundDist);
+        UpdateBoilSound(dt, lod > 0 && dist2 < SoundDist * SoundDist && be.Boiling && be.Litres > 0);
         if (lod <= 0) return;
         // The liquid shows effects only when there is some and it is at least 45 degrees or
         // foaming. A cold, unlit, cool-fire cauldron returns before spending any budget.
@@ -417,7 +416,7 @@ public class CauldronFx
 
         // Fire intensity from 0 to 1. For example, FireTemp 310 with MaxTemp 600 gives (310 - 20)
         // / (600 - 20) = 0.5. The divisor is never below 300.
-        float f = GameMath.Clamp((be.FireTemp - FullDist) / Math.Max(300f, Math.Max(be.MaxTemp, 600) - FullDist), 0, 1);
+        float f = GameMath.Clamp((be.FireTemp - 20f) / Math.Max(300f, Math.Max(be.MaxTemp, 600) - 20f), 0, 1);
 
         if (alive)
         {
@@ -606,7 +605,7 @@ public class CauldronFx
         if (!be.Boiling && amount > 0.45f && now > nextBoilSound)
         {
             nextBoilSound = now + 3.2 + R * 2.5 - violence * 1.6;
-            capi.World.PlaySoundAt(SndCooking, be.Pos.X + 0.5, be.Pos.Y + surf, be.Pos.Z + 0.5, null,
+            capi.World.PlaySoundAt(SndCooking, be.Pos.X + Cx, be.Pos.Y + surf, be.Pos.Z + Cz, null,
                 true, 12f, 0.12f + 0.25f * amount);
         }
     }
@@ -653,7 +652,7 @@ public class CauldronFx
                 // Rare splash sound while boiling hard, made rarer at lower detail.
                 if (R < 0.05 * lod)
                     capi.World.PlaySoundAt(new AssetLocation("game:sounds/environment/smallsplash"),
-                        be.Pos.X + 0.5, be.Pos.Y + surf, be.Pos.Z + 0.5, null,
+                        be.Pos.X + Cx, be.Pos.Y + surf, be.Pos.Z + Cz, null,
                         true, 10f, 0.18f);
                 break;
         }
@@ -843,15 +842,15 @@ public class CauldronFx
         }
 
         // Near full coverage, a sizzle and steam from the pot base now and then, as if foam ran
-        // down onto the fire. The steam's upward speed reuses PotBottom (0.3).
+        // down onto the fire.
         if (cov > 0.75f && R < 0.08 * lod)
         {
-            capi.World.PlaySoundAt(SndSizzle, be.Pos.X + 0.5, be.Pos.Y + 0.2, be.Pos.Z + 0.5, null,
+            capi.World.PlaySoundAt(SndSizzle, be.Pos.X + Cx, be.Pos.Y + 0.2, be.Pos.Z + Cz, null,
                 true, 10f, 0.25f);
             for (int i = 0; i < 4; i++)
             {
                 var (px, pz, _) = Ring(Rf(0.25f, PotR));
-                SetVel(steam, 0, PotBottom, 0, 0.05f, 0.05f, 0.05f);
+                SetVel(steam, 0, 0.3f, 0, 0.05f, 0.05f, 0.05f);
                 SpawnAt(steam, px, 0.15, pz, Argb(90, 240, 240, 240));
             }
         }
@@ -916,9 +915,9 @@ public class CauldronFx
         if (now.Misses > was.Misses && now.Brewing)
             Puff(surf + 0.03, rad, 16, Argb(150, 70, 52, 36), 0.25f);
 
-        // An added step puffs steam tinted by the herb colour, rising at PotBottom speed (0.3).
+        // An added step puffs steam tinted by the herb colour, rising at 0.3.
         if (now.Steps > was.Steps && now.Brewing)
-            Puff(surf + 0.03, rad, 18, WithAlpha(Lighten(HerbColor(), 0.35f), 150), PotBottom);
+            Puff(surf + 0.03, rad, 18, WithAlpha(Lighten(HerbColor(), 0.35f), 150), 0.3f);
 
         if (now.Tuned > was.Tuned && now.Brewing)
         {
@@ -935,7 +934,7 @@ public class CauldronFx
         if (now.Lagged > was.Lagged && now.Brewing)
         {
             capi.World.PlaySoundAt(new AssetLocation("game:sounds/environment/smallsplash"),
-                be.Pos.X + 0.5, be.Pos.Y + surf, be.Pos.Z + 0.5, null, true, 10f, 0.4f);
+                be.Pos.X + Cx, be.Pos.Y + surf, be.Pos.Z + Cz, null, true, 10f, 0.4f);
             for (int i = 0; i < 12; i++)
             {
                 var (lx, lz, _) = Ring(R * rad);
@@ -949,7 +948,7 @@ public class CauldronFx
         {
             if (now.Result.StartsWith("cauldron-done"))
             {
-                Puff(surf + 0.03, rad, BudgetPerTick, WithAlpha(Lighten(LiquidColor(), 0.45f), 140), 0.35f);
+                Puff(surf + 0.03, rad, 26, WithAlpha(Lighten(LiquidColor(), 0.45f), 140), 0.35f);
                 for (int i = 0; i < 16; i++)
                 {
                     var (mx, mz, _) = Ring(R * rad);
@@ -966,7 +965,7 @@ public class CauldronFx
             else if (now.Result.StartsWith("cauldron-spoil"))
             {
                 // Spoiled: dark smoke from near the rim and brown droplets thrown outward.
-                Puff(RimY - 0.1, RimR, 32, Argb(160, 34, 30, 28), PotBottom);
+                Puff(RimY - 0.1, RimR, 32, Argb(160, 34, 30, 28), 0.3f);
                 for (int i = 0; i < 24; i++)
                 {
                     var (dx, dz, a) = Ring(R * RimR);
