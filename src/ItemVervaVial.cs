@@ -132,11 +132,11 @@ public class ItemVervaVial : Item {
         bool target = shift && Targetable(api.World, blockSel);
         bool bank = !shift && byEntity.LeftHandItemSlot is { Empty: false };
         bool self = !shift && !bank && !IsEmpty && !Targetable(api.World, blockSel);
-        var hud = api as ICoreClientAPI;
+        var capi = api as ICoreClientAPI;
         // An empty vial shows a notice only when the player tried to pour into a container or onto
         // the off-hand item; trying to drink from it is silent.
         if (IsEmpty) {
-            if (target || bank) LHNotice.Show(hud, "alvolor-empty", Lang.Get("alvolor:vial-empty"));
+            if (target || bank) LHNotice.Show(capi, "alvolor-empty", Lang.Get("alvolor:vial-empty"));
             base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
             return;
         }
@@ -152,7 +152,7 @@ public class ItemVervaVial : Item {
             if (api.Side == EnumAppSide.Client) LHOverlay.Hold = 0.01f;
         } else {
             // Цели нет: без shift по контейнеру — подсказка про shift, иначе — «нечего».
-            LHNotice.Show(hud, "alvolor-none", Lang.Get(Targetable(api.World, blockSel) ? "alvolor:err-needctrl" : "alvolor:err-nothing"));
+            LHNotice.Show(capi, "alvolor-none", Lang.Get(Targetable(api.World, blockSel) ? "alvolor:err-needctrl" : "alvolor:err-nothing"));
             base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
         }
     }
@@ -491,7 +491,7 @@ public class ItemVervaVial : Item {
         // localised here.
         string bad = VervaStamp.CanAdd(w, s, def.Code);
         if (bad == null) return false;
-        err = bad == "err-full" ? L(lc, bad, def.Name(lc), 6) : L(lc, bad, 2);
+        err = bad == "err-full" ? L(lc, bad, def.Name(lc), VervaStamp.DoseCap) : L(lc, bad, VervaStamp.MaxKinds);
         return true;
     }
 
@@ -568,7 +568,7 @@ public class ItemVervaVial : Item {
         if (uses.Count > 0) dsc.AppendLine(Lang.Get("alvolor:vial-uses", string.Join(", ", uses)));
         // The mix rule line appears only for vervas that can go into food or drink.
         if (def.Has("food") || def.Has("drink"))
-            dsc.AppendLine(Lang.Get("alvolor:vial-mixrule", 2));
+            dsc.AppendLine(Lang.Get("alvolor:vial-mixrule", VervaStamp.MaxKinds));
     }
 
     public override WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) {
@@ -736,7 +736,7 @@ public class ItemVervaVial : Item {
     private static void SealParams(ItemStack s, float heat, out float full, out float lo, out float hi) {
         // Both sides read the same attempt count from the stack, so client and server compute the
         // same window.
-        int n = (int)(s?.Attributes?.GetInt(TryAttr) ?? 0);
+        int n = s?.Attributes?.GetInt(TryAttr) ?? 0;
         // Heat 10 gives rate 1. Heat 3 is clamped to 0.6 and heat 20 is clamped to 1.5.
         float rate = GameMath.Clamp(heat / 10f, 0.6f, 1.5f);
         // At rate 1 the full time ranges from 4.125 s to 6.875 s; a Frac of 0.5 gives 5.5 s.
@@ -754,14 +754,14 @@ public class ItemVervaVial : Item {
     private bool KeepStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, ref EnumHandHandling handling) {
         int stage = KeepStage(slot.Itemstack);
         // Either shift or the sneak control counts as the heat gesture.
-        bool heatz = byEntity.Controls.ShiftKey || byEntity.Controls.Sneak;
+        bool heatGesture = byEntity.Controls.ShiftKey || byEntity.Controls.Sneak;
         float heat = HeatAt(api.World, blockSel);
-        var hud = api as ICoreClientAPI;
+        var capi = api as ICoreClientAPI;
         if (stage > 0) {
             // A sealed vial cannot be sealed again; over heat with the gesture, it only shows a
             // notice.
-            if (heatz && heat > 0) {
-                LHNotice.Show(hud, "alvolor-keep", Lang.Get("alvolor:keep-err-sealed"));
+            if (heatGesture && heat > 0) {
+                LHNotice.Show(capi, "alvolor-keep", Lang.Get("alvolor:keep-err-sealed"));
                 handling = EnumHandHandling.PreventDefault;
                 return true;
             }
@@ -770,7 +770,7 @@ public class ItemVervaVial : Item {
             byEntity.Attributes.SetString(AnimAttr, "pour");
             byEntity.Attributes.SetLong(StartAttr, api.World.ElapsedMilliseconds);
             handling = EnumHandHandling.PreventDefault;
-            if (hud != null) {
+            if (capi != null) {
                 LHOverlay.Hold = 0.01f;
                 LHOverlay.HoldZone = null;
                 LHOverlay.HoldCaption = Lang.Get("alvolor:keep-cap-open");
@@ -780,13 +780,13 @@ public class ItemVervaVial : Item {
         }
         // Sealing needs the gesture, a positive heat and nothing dosable at that block. Otherwise
         // false lets the caller continue with the apply logic.
-        if (!heatz || heat <= 0 || HasDoseTarget(api.World, blockSel)) return false;
+        if (!heatGesture || heat <= 0 || HasDoseTarget(api.World, blockSel)) return false;
         byEntity.Attributes.SetString(ModeAttr, "seal");
         byEntity.Attributes.SetString(AnimAttr, "pour");
         // Clears a lost flag left over from an earlier attempt.
         byEntity.Attributes.RemoveAttribute(LostAttr);
         handling = EnumHandHandling.PreventDefault;
-        if (hud != null) {
+        if (capi != null) {
             // The client shows the window immediately, using the same attempt count the server
             // will use on release.
             SealParams(slot.Itemstack, heat, out _, out float zlo, out float zhi);
@@ -924,8 +924,8 @@ public class ItemVervaVial : Item {
             Seal(slot.Itemstack);
             slot.MarkDirty();
             byEntity.World.PlaySoundAt(new AssetLocation("game:sounds/sizzle"), byEntity, null, true, 8f);
-            // The argument is SealHours / OpenGraceHours = 72 / 24 = 3.
-            LHNotice.SendText(sp, "alvolor", L(lc, "keep-seal-ok", (int)System.Math.Round(SealHours / OpenGraceHours)));
+            // The argument is SealHours / 24 = 72 / 24 = 3.
+            LHNotice.SendText(sp, "alvolor", L(lc, "keep-seal-ok", (int)System.Math.Round(SealHours / 24f)));
         }
     }
 
@@ -936,29 +936,29 @@ public class ItemVervaVial : Item {
     }
 
     public override bool MatchesForCrafting(ItemStack inputStack, IRecipeBase recipe, IRecipeIngredient ingredient) {
-        var stage = KeepRecipe(recipe);
+        var keep = KeepRecipe(recipe);
         // A stage recipe accepts only a non-empty vial one stage below its target. A stage 3
         // recipe needs stage 2, which a pouched stack also satisfies.
-        if (stage != null && (IsEmpty || KeepStage(inputStack) != stage["stage"].AsInt(1) - 1)) return false;
+        if (keep != null && (IsEmpty || KeepStage(inputStack) != keep["stage"].AsInt(1) - 1)) return false;
         return base.MatchesForCrafting(inputStack, recipe, ingredient);
     }
 
     public override void OnCreatedByCrafting(ItemSlot[] allInputslots, ItemSlot outputSlot, IRecipeBase byRecipe) {
         base.OnCreatedByCrafting(allInputslots, outputSlot, byRecipe);
-        var stage = KeepRecipe(byRecipe);
-        if (outputSlot?.Itemstack == null || allInputslots == null || stage == null) return;
+        var keep = KeepRecipe(byRecipe);
+        if (outputSlot?.Itemstack == null || allInputslots == null || keep == null) return;
         try {
             ItemStack inp = null;
             foreach (var slot in allInputslots)
                 if (slot?.Itemstack?.Collectible is ItemVervaVial) { inp = slot.Itemstack; break; }
-            int num = stage["stage"].AsInt(1);
+            int newStage = keep["stage"].AsInt(1);
             // The stage is checked again here, and a vial at the wrong stage leaves the output
             // unchanged.
-            if (inp == null || KeepStage(inp) != num - 1) return;
+            if (inp == null || KeepStage(inp) != newStage - 1) return;
             // Атрибуты входного флакона с новой стадией и бонусом переходят на результат.
             var backing = inp.Clone();
             backing.StackSize = 1;
-            SetStage(backing, num, stage["hours"].AsFloat(0));
+            SetStage(backing, newStage, keep["hours"].AsFloat(0));
             outputSlot.Itemstack.Attributes = backing.Attributes;
         } catch (Exception ex) {
             // On failure the output keeps its base attributes and a warning is logged.
@@ -1004,8 +1004,8 @@ public class ItemVervaVial : Item {
         // Prints one line for every stage reached, up to 4.
         for (int i = 1; i <= System.Math.Min(stage, 4); i++)
             dsc.AppendLine(Lang.Get("alvolor:keep-info-" + i));
-        // The bonus is shown in units of OpenGraceHours, so 120 h shows as 5.
-        dsc.AppendLine(Lang.Get("alvolor:keep-info-bonus", (int)System.Math.Round(KeepBonus(s) / OpenGraceHours)));
+        // The bonus is shown in days of 24 h, so 120 h shows as 5.
+        dsc.AppendLine(Lang.Get("alvolor:keep-info-bonus", (int)System.Math.Round(KeepBonus(s) / 24f)));
         if (stage >= 4) dsc.AppendLine(Lang.Get("alvolor:keep-info-next-4"));
     }
 }
