@@ -62,9 +62,9 @@ public static class VervaBleedPatch
             int type = Convert.ToInt32(__args[6]);
             // Returning false skips the original, so no effect is applied and OnApplied is not
             // called.
-            if (type == 2 && e.WatchedAttributes.GetBool("lhclot")) return false;
+            if (type == (int)EnumDamageOverTimeEffectType.Bleeding && e.WatchedAttributes.GetBool("lhclot")) return false;
             VervaDoTFx.OnApplied(e, type);
-            if (type != 2) return true;
+            if (type != (int)EnumDamageOverTimeEffectType.Bleeding) return true;
             float mult = e.WatchedAttributes.GetFloat("lhbloodrot", 1f);
             // Multipliers at or below 1 change nothing, so the attribute can only strengthen the
             // effect.

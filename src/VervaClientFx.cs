@@ -173,11 +173,11 @@ namespace AlvoLor
             // 60% of calls are far: 16 to 30 blocks away, audible to 48, at volume 0.45 to 0.65.
             // The rest sound 1.5 to 4 blocks away, audible to 24, at volume 0.85 to 1.0, and every
             // call has a pitch from 0.9 to 1.1.
-            bool low = rnd.NextDouble() < 0.6;
-            Vec3d at = low ? Around(me, 16, 30, 1) : Around(me, 1.5, 4, 0.5);
-            capi.World.PlaySoundAt(new AssetLocation(Pick(low ? FarCalls : NearCalls)),
-                at.X, at.Y, at.Z, null, 0.9f + 0.2f * R, low ? 48 : 24,
-                low ? 0.45f + 0.2f * R : 0.85f + 0.15f * R);
+            bool far = rnd.NextDouble() < 0.6;
+            Vec3d at = far ? Around(me, 16, 30, 1) : Around(me, 1.5, 4, 0.5);
+            capi.World.PlaySoundAt(new AssetLocation(Pick(far ? FarCalls : NearCalls)),
+                at.X, at.Y, at.Z, null, 0.9f + 0.2f * R, far ? 48 : 24,
+                far ? 0.45f + 0.2f * R : 0.85f + 0.15f * R);
         }
 
         // мелодия: несколько нот одного инструмента из одной точки
@@ -190,16 +190,16 @@ namespace AlvoLor
         /// </summary>
         private static void TraderVoice(Vec3d me, double now)
         {
-            string line = TraderVoices[rnd.Next(TraderVoices.Length)];
+            string instrument = TraderVoices[rnd.Next(TraderVoices.Length)];
             Vec3d at = Around(me, 3, 9, 1.5);
             float pitch = 0.85f + 0.3f * R, vol = 0.55f + 0.25f * R;
             bool trail = rnd.NextDouble() < 0.3;
-            int steps = 4 + rnd.Next(6);
+            int notes = 4 + rnd.Next(6);
             double t = now;
-            for (int i = 0; i < steps; i++)
+            for (int i = 0; i < notes; i++)
             {
-                float drift = i == steps - 1 ? (trail ? 0.15f : -0.12f) : 0f;
-                voice.Add((t, "game:sounds/voice/" + line + "/" + (1 + rnd.Next(7)),
+                float drift = i == notes - 1 ? (trail ? 0.15f : -0.12f) : 0f;
+                voice.Add((t, "game:sounds/voice/" + instrument + "/" + (1 + rnd.Next(7)),
                     at, Math.Max(0.5f, pitch + (R - 0.5f) * 0.25f + drift), vol));
                 t += 0.1 + rnd.NextDouble() * 0.15;
             }
@@ -217,7 +217,7 @@ namespace AlvoLor
                 // reset; the queues and timers keep their state.
                 if (me == null) { Array.Clear(t, 0, t.Length); MorokHud.Hide = false; LHCore.ScreenFx.HeartBpm = 0; return; }
                 // эффекты, присланные сервером
-                fxTree = ((TreeAttribute)me.WatchedAttributes)?.GetTreeAttribute("alvolorFx");
+                fxTree = me.WatchedAttributes?.GetTreeAttribute(VervaFx.Key);
                 // flash falls by 2.5 per second, so a full flash fades in 0.4 s; retchPulse falls
                 // by 3 per second and fades in about 0.33 s.
                 flash = Math.Max(0, flash - dt * 2.5f);
@@ -248,8 +248,8 @@ namespace AlvoLor
                     steps.RemoveAt(i);
                 }
 
-                float epMorok = Fx("morok");
-                if (epMorok > 0)
+                float morok = Fx("morok");
+                if (morok > 0)
                 {
                     var me0 = new Vec3d(me.Pos.X, me.Pos.Y, me.Pos.Z);
                     var fwd = me.Pos.GetViewVector();
@@ -396,7 +396,7 @@ namespace AlvoLor
 
                 t[0] = Math.Min(1f, drowsy);
                 t[12] = nod > 0 ? 1 : 0;
-                t[1] = epMorok > 0 ? 1 : 0;
+                t[1] = morok > 0 ? 1 : 0;
                 t[2] = flash;
                 t[3] = Math.Min(1f, blind);
                 t[4] = retch > 0 ? 1 : 0;
@@ -410,7 +410,7 @@ namespace AlvoLor
                 t[11] = choke > 0 ? (float)Math.Min(1, (now - chokeStart) / 10.0) : 0f;
                 // Poisoning is read from the watched attributes themselves, not from the effect
                 // tree.
-                t[15] = ((TreeAttribute)me.WatchedAttributes).GetFloat("lhpoisoned", 0) > 0 ? 1 : 0;
+                t[15] = me.WatchedAttributes.GetFloat(VervaDoTFx.PoisonKey, 0) > 0 ? 1 : 0;
                 t[20] = Math.Min(1f, Fx("owl"));
                 t[21] = Fx("clot") > 0 ? 1 : 0;
                 t[22] = throttle > 0 ? 1 : 0;
@@ -481,8 +481,7 @@ namespace AlvoLor
             }
             catch (Exception) { talkMethod = null; }      // сбой Talk — резервный звук
             // ни одной подходящей реплики — обычный звук боли
-            string g = "game:sounds/player/hurt" + (1 + rnd.Next(4));
-            Sound(g, me.AddCopy(0, 1.5, 0), 0.6f);
+            Sound("game:sounds/player/hurt" + (1 + rnd.Next(4)), me.AddCopy(0, 1.5, 0), 0.6f);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace AlvoLor
         public static void OnApplied(Entity e, int effectType)
         {
             if (sapi == null || e == null || e.World is not { Side: EnumAppSide.Server }) return;
-            var key = effectType == 2 ? BleedKey : effectType == 1 ? PoisonKey : null;
+            var key = effectType == (int)EnumDamageOverTimeEffectType.Bleeding ? BleedKey : effectType == (int)EnumDamageOverTimeEffectType.Poison ? PoisonKey : null;
             if (key == null) return;
             // An existing positive value is kept; only a missing or non-positive marker is set to
             // 1.
@@ -96,8 +96,8 @@ namespace AlvoLor
                             foreach (var eff in hb.ActiveDoTEffects)
                                 if (eff.TicksLeft > 0)
                                 {
-                                    if (eff.EffectType == 2) bleeding = true;
-                                    else if (eff.EffectType == 1) poisoned = true;
+                                    if (eff.EffectType == EnumDamageOverTimeEffectType.Bleeding) bleeding = true;
+                                    else if (eff.EffectType == EnumDamageOverTimeEffectType.Poison) poisoned = true;
                                 }
                         // маркер снимается, как только соответствующий DoT закончился
                         if (!bleeding && e.WatchedAttributes.GetFloat(BleedKey) > 0) e.WatchedAttributes.RemoveAttribute(BleedKey);

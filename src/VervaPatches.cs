@@ -380,7 +380,7 @@ public static class VervaPatches
     {
         ItemSlot? slot = __0;
         StringBuilder? dsc = __1;
-        IWorldAccessor? wcw = __2;
+        IWorldAccessor? world = __2;
         ItemStack? st = slot?.Itemstack;
         if (st == null || dsc == null || st.Collectible is ItemVervaRag) return;
         if (st.Collectible is not BlockMeal && st.Collectible is not BlockCookedContainerBase
@@ -388,29 +388,29 @@ public static class VervaPatches
 
         // The until values are absolute game hours. With until 105.2 and TotalHours 100, the
         // tooltip shows Ceiling(5.2) = 6 hours left.
-        double lt = wcw?.Calendar?.TotalHours ?? 0;
-        string? me = (wcw?.Api as ICoreClientAPI)?.World?.Player?.PlayerUID;
-        var kd = new List<(string Pt, ITreeAttribute tr)>(VervaStamp.Entries(st));
+        double totalHours = world?.Calendar?.TotalHours ?? 0;
+        string? me = (world?.Api as ICoreClientAPI)?.World?.Player?.PlayerUID;
+        var entries = new List<(string Pt, ITreeAttribute tr)>(VervaStamp.Entries(st));
         // A failure while reading the contents only drops those lines. Entries already gathered
         // from the stack itself are still shown.
         try
         {
             if (st.Collectible is BlockMeal meal)
-                foreach (ItemStack? it in meal.GetNonEmptyContents(wcw, st))
-                    kd.AddRange(VervaStamp.Entries(it));
+                foreach (ItemStack? it in meal.GetNonEmptyContents(world, st))
+                    entries.AddRange(VervaStamp.Entries(it));
             else if (st.Collectible is BlockCookedContainerBase cooked)
-                foreach (ItemStack? it in cooked.GetContents(wcw, st) ?? Array.Empty<ItemStack>())
-                    if (it != null) kd.AddRange(VervaStamp.Entries(it));
+                foreach (ItemStack? it in cooked.GetContents(world, st) ?? Array.Empty<ItemStack>())
+                    if (it != null) entries.AddRange(VervaStamp.Entries(it));
         }
         catch (Exception) { }
 
-        if (kd.Count == 0) return;
+        if (entries.Count == 0) return;
         string had = dsc.ToString();
-        var sruk = new HashSet<string>();
-        // she adds a line only once per call and only if the text did not already contain it, so a
-        // second run of this postfix over the same builder adds nothing.
-        void she(string ang) { if (sruk.Add(ang) && !had.Contains(ang)) dsc.AppendLine(ang); }
-        foreach ((string pt, ITreeAttribute tr) in kd)
+        var added = new HashSet<string>();
+        // AddOnce adds a line only once per call and only if the text did not already contain it, so
+        // a second run of this postfix over the same builder adds nothing.
+        void AddOnce(string line) { if (added.Add(line) && !had.Contains(line)) dsc.AppendLine(line); }
+        foreach ((string pt, ITreeAttribute tr) in entries)
         {
             string name = AlvoLorSystem.Get(pt)?.Name(null) ?? pt;
             double until = tr.GetDouble("until", 0);
@@ -419,12 +419,12 @@ public static class VervaPatches
             // only when its "by" matches the local player's UID, with the "left" count when one is
             // stored.
             if (until > 0)
-                if (until < lt) she(Lang.Get("alvolor:coated-dry", name));
-                else she(Lang.Get("alvolor:coated", name, Math.Ceiling(until - lt), tr.GetInt("hits", 1)));
+                if (until < totalHours) AddOnce(Lang.Get("alvolor:coated-dry", name));
+                else AddOnce(Lang.Get("alvolor:coated", name, Math.Ceiling(until - totalHours), tr.GetInt("hits", 1)));
             else if (me != null && tr.GetString("by") == me)
                  if (tr.HasAttribute("left"))
-                    she(Lang.Get("alvolor:stamped-left", name, (int)Math.Round(VervaStamp.Dose(tr)), tr.GetInt("left", 0)));
-                else she(Lang.Get("alvolor:stamped-food", name, (int)Math.Round(VervaStamp.Dose(tr)))); // только свою
+                    AddOnce(Lang.Get("alvolor:stamped-left", name, (int)Math.Round(VervaStamp.Dose(tr)), tr.GetInt("left", 0)));
+                else AddOnce(Lang.Get("alvolor:stamped-food", name, (int)Math.Round(VervaStamp.Dose(tr)))); // только свою
         }
     }
 
@@ -435,12 +435,12 @@ public static class VervaPatches
     /// </summary>
     public static void BlockInfoPost(IWorldAccessor __0, BlockPos __1, IPlayer __2, ref string? __result)
     {
-        IWorldAccessor? @int = __0;
-        BlockPos? bl = __1;
-        IPlayer? pip = __2;
-        if (pip == null || pip.PlayerUID == null) return;
-        if (@int?.BlockAccessor == null || bl == null) return;
-        if (@int.BlockAccessor.GetBlockEntity(bl) is not BlockEntityContainer be) return;
+        IWorldAccessor? world = __0;
+        BlockPos? pos = __1;
+        IPlayer? player = __2;
+        if (player == null || player.PlayerUID == null) return;
+        if (world?.BlockAccessor == null || pos == null) return;
+        if (world.BlockAccessor.GetBlockEntity(pos) is not BlockEntityContainer be) return;
 
         foreach (ItemSlot? slot in be.Inventory)
         {
@@ -449,11 +449,11 @@ public static class VervaPatches
             foreach ((string pt, ITreeAttribute tr) in VervaStamp.Entries(st))
             {
                 if (tr.GetDouble("until", 0) > 0) continue;
-                if (tr.GetString("by") != pip.PlayerUID) continue;
+                if (tr.GetString("by") != player.PlayerUID) continue;
                 string name = AlvoLorSystem.Get(pt)?.Name(null) ?? pt;
-                string dot = Lang.Get("alvolor:stamped-food", name, (int)Math.Round(VervaStamp.Dose(tr)));
-                if (__result == null || !__result.Contains(dot))
-                    __result += "\n" + dot;
+                string line = Lang.Get("alvolor:stamped-food", name, (int)Math.Round(VervaStamp.Dose(tr)));
+                if (__result == null || !__result.Contains(line))
+                    __result += "\n" + line;
             }
         }
     }
@@ -474,10 +474,10 @@ public static class VervaPatches
 
             if (__instance is BlockLiquidContainerBase jug)
             {
-                ItemStack? __9 = jug.GetContent(st);
-                if (!VervaStamp.Has(__9)) return;
-                List<(string Pt, float Dose)> bil = DosesOf(__9);
-                if (bil.Count > 0) __state = new() { Stack = st, Litres = jug.GetCurrentLitres(st), Doses = bil, Liquid = true };
+                ItemStack? content = jug.GetContent(st);
+                if (!VervaStamp.Has(content)) return;
+                List<(string Pt, float Dose)> doses = DosesOf(content);
+                if (doses.Count > 0) __state = new() { Stack = st, Litres = jug.GetCurrentLitres(st), Doses = doses, Liquid = true };
             }
             else
             {
