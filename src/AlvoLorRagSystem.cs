@@ -275,7 +275,7 @@ public class AlvoLorRagSystem : ModSystem
     {
         // Example: Start 10000, now 12000 gives 5000 - 2000 = 3000 ms left, clamped at 0 once the
         // time is over.
-        long left = (long)Seconds * 1000 - (sapi.World.ElapsedMilliseconds - a.Start);
+        long left = Seconds * 1000 - (sapi.World.ElapsedMilliseconds - a.Start);
         sapi.Network.GetChannel(Channel).SendPacket(new RagStateMsg
         {
             Active = true,

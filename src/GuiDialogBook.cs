@@ -252,11 +252,11 @@ public class GuiDialogVervaBook : LhDialog
             new Plate(Lang.Get(prefix + "ui-goback"), () => Back(), history.Count > 0,
                 null, Lang.Get(prefix + "ui-backhint"), 96, NavH, 15),
             new Gui.Widgets.Layout.Spacer(1),
-            new Plate("‹", () => Go(cur - 1), cur > 0, null, Lang.Get(prefix + "ui-prevhint"), 30, 30, Gap, false, null, true),
+            new Plate("‹", () => Go(cur - 1), cur > 0, null, Lang.Get(prefix + "ui-prevhint"), 30, 30, 20, false, null, true),
             new SizedBox(90, null, new Text(Lang.Get(prefix + "ui-page", cur + 1, chapters.Count),
                 T.Centered(T.OneLine(T.Body(15, Pal.ParchmentDim))))),
             new Plate("›", () => Go(cur + 1), cur < chapters.Count - 1,
-                null, Lang.Get(prefix + "ui-nexthint"), 30, 30, Gap, false, null, true),
+                null, Lang.Get(prefix + "ui-nexthint"), 30, 30, 20, false, null, true),
         }));
         // A tab click goes to the volume's first chapter unless that chapter is already current.
         // Clicking the active tab from inside a sub-chapter therefore returns to the volume start.
@@ -269,21 +269,21 @@ public class GuiDialogVervaBook : LhDialog
         (string Tab, string Title)[] tabs, int active, Action<int> onTab, Widget search,
         Widget toc, ScrollController tocCtl, Widget page, ScrollController pageCtl, Widget nav)
     {
-        var bayList = new List<Widget>();
+        var tabList = new List<Widget>();
         for (int i = 0; i < tabs.Length; i++)
         {
             int k = i;
             // `k` is a per-iteration copy, so each tab's callback receives its own index and not
             // the final loop value.
-            bayList.Add(W.Tip(new LeatherTab(tabs[i].Tab, i == active, () => onTab?.Invoke(k)), tabs[i].Tab == tabs[i].Title ? null : tabs[i].Title));
+            tabList.Add(W.Tip(new LeatherTab(tabs[i].Tab, i == active, () => onTab?.Invoke(k)), tabs[i].Tab == tabs[i].Title ? null : tabs[i].Title));
         }
         // A 1-unit rule at y = 31 forms the bottom edge of the 32-high strip under the tabs.
-        var bayColumn = new SizedBox(960, TabsH, new Stack(new Widget[]
+        var tabStrip = new SizedBox(960, TabsH, new Stack(new Widget[]
         {
             new Positioned(0, 31, null, null, 960, 1,
                 new Container(new BoxStyle { Color = Pal.Hair }, null)),
             new Row(0, MainAxisAlignment.Start, CrossAxisAlignment.End, Gui.Core.Layout.MainAxisSize.Min,
-                bayList.ToArray()),
+                tabList.ToArray()),
         }));
         var tocColumn = W.Col(8, new Widget[]
         {
@@ -295,7 +295,7 @@ public class GuiDialogVervaBook : LhDialog
             W.Page(new SizedBox(630, PageH, Scroller(new Padding(EdgeInsets.Only(16, 12, 18, 16), page), pageCtl, Pal.Light.Parchment)), null, 4),
             nav,
         });
-        return W.Col(12, new Widget[] { bayColumn, W.RowTop(Gap, new Widget[] { tocColumn, pageColumn }) });
+        return W.Col(12, new Widget[] { tabStrip, W.RowTop(Gap, new Widget[] { tocColumn, pageColumn }) });
     }
 
     static Widget Scroller(Widget child, ScrollController ctl, Vector4 ink)
@@ -358,11 +358,10 @@ public class GuiDialogVervaBook : LhDialog
         if (!tocScrolled && activeY >= 0 && tocCtl != null)
         {
             tocScrolled = true;
-            float frame = TocH;
             // Rows near the top leave the scroll at 0. For example, `activeY` 200 < 432 gives 0,
             // while 600 gives 600 − 472/3 ≈ 442.7, which puts the row about a third of the way
             // down.
-            tocCtl.JumpTo(activeY < frame - 40 ? 0 : Math.Max(0, activeY - frame / 3));
+            tocCtl.JumpTo(activeY < TocH - 40 ? 0 : Math.Max(0, activeY - TocH / 3));
         }
         return new Column(0, MainAxisAlignment.Start, CrossAxisAlignment.Start, Gui.Core.Layout.MainAxisSize.Max, rows);
     }
@@ -376,8 +375,7 @@ public class GuiDialogVervaBook : LhDialog
     public static Widget Page(string vtml, Action<string> onLink, ILogger log)
     {
         vtml = PaperInk(vtml);
-        var body = Pal.Light.Parchment;
-        var style = T.Body(16, body);
+        var style = T.Body(16, Pal.Light.Parchment);
         InlineSpan content;
         // If conversion or span building throws, the raw markup is shown as one plain text span.
         try { content = Recolor(VtmlSpanBuilder.Build(VtmlConverter.Convert(vtml, style, log), style, onLink), Pal.Light.Brass); }

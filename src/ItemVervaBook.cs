@@ -35,7 +35,7 @@ namespace AlvoLor
             // Errors while opening are logged rather than thrown, so a failing dialog does not
             // break the interaction.
             try { GuiDialogVervaBook.Open(capi, slot.Itemstack); }
-            catch (Exception e) { capi.Logger.Error("[alvolor] книга: {0}", (object)e); }
+            catch (Exception e) { capi.Logger.Error("[alvolor] книга: {0}", e); }
         }
 
         public override WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot)

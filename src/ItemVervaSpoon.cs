@@ -2,7 +2,7 @@
  * Tests food or drink for silver-reactive substances and records the outcome by swapping the
  * spoon's state variant. Probe gathers the stacks to taste from the targeted block or the left
  * hand. SilverDoses reduces those stacks to the largest silver-reactive dose. OnHeldInteractStart
- * stamps the start time under TargetKey, Step drives the client overlay until ProbeSeconds have
+ * stamps the start time under StartKey, Step drives the client overlay until ProbeSeconds have
  * passed, and Stop rolls the result on the server, wears the spoon and changes its state. Cancel
  * and Stop both clear the stamp, so a Stop without a fresh Start does nothing.
  */
@@ -39,7 +39,7 @@ namespace AlvoLor
         /// Entity attribute that holds the world time in ms when a probe began; zero means no probe
         /// is running.
         /// </summary>
-        const string TargetKey = "lhspoonAt";
+        const string StartKey = "lhspoonAt";
 
         /// <summary>
         /// A missing variant counts as clean, and only a clean spoon can probe.
@@ -79,7 +79,7 @@ namespace AlvoLor
             void add(ItemStack st)
             {
                 if (st == null) return;
-                if (st.Collectible is BlockLiquidContainerBase) { var c = ((BlockLiquidContainerBase)st.Collectible).GetContent(st); if (c != null) list.Add(c); return; }
+                if (st.Collectible is BlockLiquidContainerBase bl) { var c = bl.GetContent(st); if (c != null) list.Add(c); return; }
                 if (st.Collectible is BlockMeal || st.Collectible is BlockCookedContainerBase
                     || st.Collectible.GetNutritionProperties(w, st, by) != null || VervaStamp.Has(st)) list.Add(st);
             }
@@ -141,7 +141,7 @@ namespace AlvoLor
             if (Probe(api.World, byEntity, blockSel).Count == 0) { base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling); return; }
             handling = EnumHandHandling.PreventDefault;
             // Step and Stop treat this nonzero stamp as the sign that the use is a probe.
-            byEntity.Attributes.SetLong(TargetKey, api.World.ElapsedMilliseconds);
+            byEntity.Attributes.SetLong(StartKey, api.World.ElapsedMilliseconds);
             // Starts the client overlay just above zero; Step then sets it to the fraction done.
             if (capi != null) LHOverlay.Hold = 0.01f;
         }
@@ -150,7 +150,7 @@ namespace AlvoLor
             BlockSelection blockSel, EntitySelection entitySel)
         {
             // A use that never passed the checks in Start has no stamp and ends at once.
-            if (byEntity.Attributes.GetLong(TargetKey) == 0) return false;
+            if (byEntity.Attributes.GetLong(StartKey) == 0) return false;
             if (api.Side == EnumAppSide.Client)
             {
                 // Example: at 1.0 s of a 2 s probe the overlay shows 0.5, and it is capped at 1.
@@ -167,7 +167,7 @@ namespace AlvoLor
             BlockSelection blockSel, EntitySelection entitySel, EnumItemUseCancelReason cancelReason)
         {
             // Clearing the stamp makes any later Stop count as not started.
-            byEntity.Attributes.SetLong(TargetKey, 0);
+            byEntity.Attributes.SetLong(StartKey, 0);
             if (api.Side == EnumAppSide.Client) LHOverlay.Hold = 0f;
             return true;
         }
@@ -176,8 +176,8 @@ namespace AlvoLor
             BlockSelection blockSel, EntitySelection entitySel)
         {
             // The stamp is read before it is cleared, so exactly one Stop can use it.
-            bool started = byEntity.Attributes.GetLong(TargetKey) != 0;
-            byEntity.Attributes.SetLong(TargetKey, 0);
+            bool started = byEntity.Attributes.GetLong(StartKey) != 0;
+            byEntity.Attributes.SetLong(StartKey, 0);
             // The client only resets the overlay; the roll and the state change happen on the
             // server.
             if (api.Side == EnumAppSide.Client) { LHOverlay.Hold = 0f; return; }
@@ -216,8 +216,7 @@ namespace AlvoLor
             // the attributes. If no such item exists, the spoon is left as it is.
             var item = api.World.GetItem(CodeWithVariant("state", state));
             if (item == null) return;
-            var st = new ItemStack(item) { Attributes = slot.Itemstack.Attributes.Clone() };
-            slot.Itemstack = st;
+            slot.Itemstack = new ItemStack(item) { Attributes = slot.Itemstack.Attributes.Clone() };
             slot.MarkDirty();
         }
 

@@ -99,7 +99,7 @@ namespace AlvoLor
             // A liquid container without raw brew gets a notice before default handling runs.
             if (firstEvent && blockSel != null
                 && api.World.BlockAccessor.GetBlock(blockSel.Position) is BlockLiquidContainerBase)
-                LHNotice.Show(api as ICoreClientAPI, "alvolor-strain", Lang.Get("alvolor:err-noraw", Array.Empty<object>()));
+                LHNotice.Show(api as ICoreClientAPI, "alvolor-strain", Lang.Get("alvolor:err-noraw"));
             base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
         }
 
@@ -139,9 +139,9 @@ namespace AlvoLor
             Vec3d poof;
             if (RawAt(world, blockSel))
             {
-                var claim = (byEntity as EntityPlayer)?.Player;
+                var byPlayer = (byEntity as EntityPlayer)?.Player;
                 // Claim access is checked again on the server when the strain completes.
-                if (claim != null && !world.Claims.TryAccess(claim, blockSel.Position, EnumBlockAccessFlags.Use)) return;
+                if (byPlayer != null && !world.Claims.TryAccess(byPlayer, blockSel.Position, EnumBlockAccessFlags.Use)) return;
                 var block = (BlockLiquidContainerBase)world.BlockAccessor.GetBlock(blockSel.Position);
                 // A null result means there is no finished item or no volume left; nothing changes
                 // and the strainer is not worn.
@@ -209,7 +209,7 @@ namespace AlvoLor
             // Only the alvolor attribute subtree is carried over, cloned so the two stacks do not
             // share it.
             var attr = raw.Attributes?["alvolor"] as ITreeAttribute;
-            if (attr != null) st.Attributes["alvolor"] = (IAttribute)attr.Clone();
+            if (attr != null) st.Attributes["alvolor"] = attr.Clone();
             return st;
         }
 

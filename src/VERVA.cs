@@ -215,8 +215,8 @@ namespace AlvoLor
             if (AlvoLorSystem.Get(d.GetString("verva"))?.Polarity == "harmful" && VervaWardEffect.Active(e))
             {
                 // The notice text is looked up in the player's own language.
-                var gwp = (e as EntityPlayer)?.Player as IServerPlayer;
-                if (gwp != null) LHNotice.SendText(gwp, AlvoLorSystem.Domain, Lang.GetL(gwp.LanguageCode, "alvolor:msg-ward-block"));
+                var sp = (e as EntityPlayer)?.Player as IServerPlayer;
+                if (sp != null) LHNotice.SendText(sp, AlvoLorSystem.Domain, Lang.GetL(sp.LanguageCode, "alvolor:msg-ward-block"));
                 return;
             }
             // -1 means no source was recorded. The lookup happens at fire time and yields null if
@@ -361,7 +361,7 @@ namespace AlvoLor
                 try
                 {
                     if (!LHHang.IsHangType(c) || c.HasBehavior<CollectibleBehaviorLHHang>(false)) continue;
-                    c.CollectibleBehaviors = (c.CollectibleBehaviors ?? Array.Empty<CollectibleBehavior>()).Append((CollectibleBehavior)new CollectibleBehaviorLHHang(c));
+                    c.CollectibleBehaviors = (c.CollectibleBehaviors ?? Array.Empty<CollectibleBehavior>()).Append(new CollectibleBehaviorLHHang(c));
                     n++;
                 }
                 catch (Exception ex) { api.Logger.Warning("[alvolor] сушка: {0}: {1}", c?.Code, ex.Message); }
@@ -590,9 +590,8 @@ namespace AlvoLor
             // StackSize is the count after eating, which is why eaten is added back before
             // subtracting.
             if (s == null || eaten <= 0) return;
-            foreach (var e in Entries(s))
+            foreach (var (code, d) in Entries(s))
             {
-                var code = e.code; var d = e.d;
                 if (!d.HasAttribute("left")) continue;
                 // Example: the stack went from 5 to 3, so eaten is 2; a left of 4 gives min(4, 5)
                 // - 2 = 2, and the store is min(2, 3) = 2. A left of 1 gives -1, so the stamp is

@@ -68,7 +68,7 @@ namespace AlvoLor
             try
             {
                 VervaPending.Clear(e);          // вервы с задержкой не должны срабатывать после смерти
-                var root = (e.WatchedAttributes as TreeAttribute)?.GetTreeAttribute(AttrKey);
+                var root = e.WatchedAttributes?.GetTreeAttribute(AttrKey);
                 if (root == null || root.Count == 0) return;
                 // All rows are read before any is removed, and each row is removed before its
                 // OnEnd runs; a failing OnEnd is logged and the remaining rows still end.
@@ -122,7 +122,7 @@ namespace AlvoLor
         /// <summary>Старт после релогина/загрузки: сохранённые эффекты возвращаются в работу.</summary>
         public static void Resume(Entity e)
         {
-            var root = (e?.WatchedAttributes as TreeAttribute)?.GetTreeAttribute(AttrKey);
+            var root = e?.WatchedAttributes?.GetTreeAttribute(AttrKey);
             if (root == null || root.Count == 0 || sapi == null) return;
             // The entity is tracked again before the hooks run; each OnStart gets resumed true,
             // and the remaining time is left unchanged.

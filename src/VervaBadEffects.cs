@@ -490,7 +490,7 @@ public class VervaAntidoteEffect : IVervaEffect
         HashSet<string> except = new HashSet<string>();
         string[]? keep = ctx.Spec["except"].AsArray<string>(null); // the exempt effects
         // Null entries are skipped; a missing list means nothing is exempt.
-        if (keep != null) foreach (string kk in keep) if (kk != null) except.Add(kk);
+        if (keep != null) foreach (string code in keep) if (code != null) except.Add(code);
         // The cut share is scaled by strength and clamped: cut 0.5 with strength 1.5 gives 0.75,
         // and with strength 3 it caps at 1.
         int cured = VervaActive.Cure(e, GameMath.Clamp(ctx.F("cut", 0.5f) * ctx.Strength, 0f, 1f), ctx.F("weaken", 0f), except);
