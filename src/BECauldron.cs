@@ -895,14 +895,13 @@ namespace AlvoLor
             // Example: 2 completed steps with a herb in progress give next = 3, displayed as step
             // 4. With no herb in progress, next is 2.
             int next = CurSlot >= 0 ? Seq.Count + 1 : Seq.Count; // индекс следующего шага
-            var names = new List<string>(); int want = 0; int total = 0;
-            // Only recipes that still have step next contribute. want is the largest dose among
-            // them, total the longest recipe, and names the distinct herb names.
+            var names = new List<string>(); int total = 0;
+            // Only recipes that still have step next contribute: total is the longest recipe, and
+            // names the distinct herb names.
             foreach (VervaBrewRecipe r in VervaBrew.Candidates(Seq, litres, CurSlot >= 0 ? CurCode : null, LiquidCode))
             {
                 if (r.Steps.Count <= next) continue;
                 total = System.Math.Max(total, r.Steps.Count);
-                want = System.Math.Max(want, r.Steps[next].Qty * System.Math.Max(1, r.Batches(litres)));
                 string n = StackName(r.Steps[next].Code);
                 if (!names.Contains(n)) names.Add(n);
             }
